@@ -1,4 +1,3 @@
-using CALBEREL.Atlas.Rendering.DataStructures.GO;
 
 
 namespace CALBEREL.Atlas.TelephonyJournal

@@ -5,16 +5,12 @@ using System.Linq;
 
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Configuration;
 using CALBEREL.Atlas.EfDataModel;
-using CALBEREL.Atlas.Journal.Common.Processors;
-using CALBEREL.Atlas.JournalWorkflow;
 using CALBEREL.Atlas.MessageStore;
 using CALBEREL.Atlas.Journal;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.Conference;
-using CALBEREL.Atlas.Telephony.IO;
-using CALBEREL.Atlas.TelephonyJournal.Process;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal
 {

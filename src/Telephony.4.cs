@@ -16,6 +16,7 @@ using CALBEREL.Atlas.Telephony.Fmc;
 using CALBEREL.Atlas.VDir;
 using CALBEREL.Atlas.VDir.Extensions;
 using CALBEREL.Atlas.VDir.Mapping;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 
 
@@ -283,7 +284,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 // NOTE:it is luckily unlikely that a number is part of more than one columns
                 for (int i = 0; i < m_cnoColumns.Length; i++)
                 {
-                    var atsc = a_result[i].GetFirstStringValue();
+                    var atsc = a_result[m_cnoColumns[i]].GetFirstStringValue();
                     if (a_cno.Compare(atsc, false, null))
                         return m_cnoTypes[i];
                 }

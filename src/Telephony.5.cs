@@ -4,11 +4,11 @@ using CALBEREL.Atlas;
 using CALBEREL.Atlas.EfDataModel;
 using CALBEREL.Atlas.Journal;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Queries;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.Config;
 using CALBEREL.Atlas.User;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal
 {

@@ -6,6 +6,7 @@ using System.Linq;
 using CALBEREL.Atlas;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.Config;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal
 {

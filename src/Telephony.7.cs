@@ -12,7 +12,7 @@ using CALBEREL.Atlas.Telephony.Config;
 using CALBEREL.Atlas.VDir;
 using CALBEREL.Atlas.VDir.Extensions;
 using CALBEREL.Atlas.VDir.Mapping;
-using CALBEREL.Atlas.VDir.Types;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal
 {

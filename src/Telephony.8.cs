@@ -6,22 +6,16 @@ using System.Runtime.Remoting;
 using System.Threading;
 
 using CALBEREL.Atlas;
-using CALBEREL.Atlas.ObjectInfoClient;
 using CALBEREL.Atlas.Journal;
-using CALBEREL.Atlas.Journal.DB;
 using CALBEREL.Atlas.EfDataModel;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.ClientConfig;
-using CALBEREL.Atlas.Configuration;
 using CALBEREL.Atlas.CallCenter.Info;
-using CALBEREL.Atlas.CallCenter.Statistics;
-using CALBEREL.ATPBX.Enterprise.MessageStore;
-using CALBEREL.XPhoneLocalCnt;
 using CALBEREL.Atlas.User;
-using CALBEREL.Atlas.DirectorySearch;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Conference;
 using static CALBEREL.Atlas.RemotingServerInvokeStub;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal
 {

@@ -1,4 +1,5 @@
 using CALBEREL.Atlas.CallCenter;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal
 {

@@ -9,9 +9,7 @@ using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Telephony;
 
 using CALBEREL.Atlas.Telephony.Conference;
-using CALBEREL.Atlas.Trace;
 using CALBEREL.Atlas.VDir;
-using CALBEREL.Atlas.VDir.BookDef;
 using CALBEREL.Atlas.VDir.Mapping;
 
 namespace CALBEREL.Atlas.TelephonyJournal

@@ -11,17 +11,12 @@ using CALBEREL.Atlas.CallCenter;
 using CALBEREL.Atlas.Conference;
 using CALBEREL.Atlas.Connection;
 using CALBEREL.Atlas.EfDataModel;
-using CALBEREL.Atlas.Json;
 using CALBEREL.Atlas.Loader;
 using CALBEREL.Atlas.Log;
-using CALBEREL.Atlas.Presence;
 using CALBEREL.Atlas.Telephony;
 using CALBEREL.Atlas.Telephony.Conference;
 using CALBEREL.Atlas.Telephony.Config;
-using CALBEREL.Atlas.Telephony.Extern;
-using CALBEREL.Atlas.VDirDataModel;
-using CALBEREL.Atlas.WiseWords;
-using XPTel3;
+using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal {
 public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICCInfoCallbackContract {

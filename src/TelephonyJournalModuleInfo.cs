@@ -3,13 +3,9 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
-using CALBEREL.Atlas.AppSettingsAdapter;
 using CALBEREL.Atlas.EfDataModel;
-using CALBEREL.Atlas.EfDataModel.EfEnums.JournalDbEnums;
-using CALBEREL.Atlas.FixedStringContainer;
 using CALBEREL.Atlas.Journal;
 using CALBEREL.Atlas.Loader;
-using CALBEREL.Atlas.Localization;
 using CALBEREL.Atlas.Resource;
 using CALBEREL.Atlas.Security;
 using CALBEREL.Atlas.TelephonyJournal.MissedCallAlert;
@@ -169,14 +165,14 @@ namespace CALBEREL.Atlas.TelephonyJournal
         protected override ATModuleState StateInternal => m_state;
 
         /// <summary>
-        /// Once stopping or stopped, only a new start or an error may change the state; other
-        /// updates are dropped.
+        /// Once stopping or stopped, only a new start, the stop's completion or an error may change
+        /// the state; other updates are dropped.
         /// </summary>
         public void SetState(ATModuleState a_state)
         {
             if ((m_state == ATModuleState.ModuleStopped) || (m_state == ATModuleState.ModuleStopPending))
             {
-                if ((a_state != ATModuleState.ModuleStarting) && (a_state != ATModuleState.ModuleError))
+                if ((a_state != ATModuleState.ModuleStarting) && (a_state != ATModuleState.ModuleError) && (a_state != ATModuleState.ModuleStopped))
                 {
                     return;
                 }

@@ -27,8 +27,8 @@ namespace CALBEREL.Atlas.TelephonyJournal.MissedCallAlert
 
             // The number from the call serial is preferred, then the stored ComId, then the
             // unknown text.
-            var tmpPartnerNumber = MissedCallHelper.GetValueOrUnknown(GetCallNumberFromParty(a_entryCall, Telephony.enumCallNumbers.SecondParty), a_entryCall.PartnerComId);
-            var tmpUserNumber = MissedCallHelper.GetValueOrUnknown(GetCallNumberFromParty(a_entryCall, Telephony.enumCallNumbers.MainParty), a_entryCall.UserComId);
+            var tmpPartnerNumber = MissedCallHelper.GetValueOrUnknown(GetCallNumberFromParty(a_entryCall, CALBEREL.Atlas.Telephony.enumCallNumbers.SecondParty), a_entryCall.PartnerComId);
+            var tmpUserNumber = MissedCallHelper.GetValueOrUnknown(GetCallNumberFromParty(a_entryCall, CALBEREL.Atlas.Telephony.enumCallNumbers.MainParty), a_entryCall.UserComId);
 
             // Time and date use local time and the short formats of the current culture.
             AddInfoToDict(a_entryCall.TimeStarted.ToLocalTime().ToShortTimeString(), tmpDict, new[] { "{Time}", "[XPCALL_Time]", "[XPANRUF_Zeit]" });
@@ -123,7 +123,7 @@ namespace CALBEREL.Atlas.TelephonyJournal.MissedCallAlert
         }
 
 
-        private static string GetCallNumberFromParty(EfJournalEntry a_entryCall, Telephony.enumCallNumbers a_partyType)
+        private static string GetCallNumberFromParty(EfJournalEntry a_entryCall, CALBEREL.Atlas.Telephony.enumCallNumbers a_partyType)
         {
             var tmpPartner = string.Empty;
             try
@@ -134,7 +134,7 @@ namespace CALBEREL.Atlas.TelephonyJournal.MissedCallAlert
                     // Any failure, including a missing party, yields an empty string, which the
                     // caller replaces by its fallback.
                     var callParty = callSerial.GetCallParty(a_partyType, false);
-                    const Telephony.enumCallNumberFormat callNumberFormat = Telephony.enumCallNumberFormat.IncludeNatPrefix;
+                    const CALBEREL.Atlas.Telephony.enumCallNumberFormat callNumberFormat = CALBEREL.Atlas.Telephony.enumCallNumberFormat.IncludeNatPrefix;
                     tmpPartner = callParty.Number.GetCallNumber(callNumberFormat);
                 }
             }
