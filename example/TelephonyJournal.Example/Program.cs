@@ -502,9 +502,9 @@ namespace TelephonyJournal.Example
                             Console.WriteLine("    " + change.Replace("\n", "\\n"));
                     }
                     break;
-                case "calls":
-                    foreach (var line in m_lines.Values.OfType<ATTLine>())
-                        Console.WriteLine($"  line {line.Name}: {string.Join(", ", line.CallList.Select(x => m_calls.FirstOrDefault(c => c.Value == x).Key + " " + x.State))}");
+                case "lines":
+                    foreach (var line in m_lines)
+                        Console.WriteLine($"  line {line.Key}: {((line.Value as ATTLine)?.IsOpen ?? (line.Value as ATTConferenceLine).IsOpen ? "open" : "closed")}, virtual line {(line.Value.VirtualLine.IsInitialized ? "initialized" : "not initialized")}");
                     break;
                 case "push":
                     Console.WriteLine($"  push notifications: {m_push.Queued.Count}");

@@ -225,7 +225,7 @@ namespace CALBEREL.Atlas.Journal
             }
 
             var contact = a_contact ?? new EfJournalContact(Guid.NewGuid());
-            contact.DisplayName = FormatAddressbookHitEx(a_records, out _, true);
+            contact.DisplayName = FormatAddressbookHitEx(a_records, out _, false);
             contact.FirstName = record["givenName"].GetFirstStringValue();
             contact.Name = record["sn"].GetFirstStringValue();
             contact.EMail1 = record["mail"].GetFirstStringValue();

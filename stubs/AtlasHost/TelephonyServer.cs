@@ -327,12 +327,14 @@ namespace CALBEREL.Atlas.Telephony
             return vline;
         }
 
+        /// <summary>The virtual line goes away; afterwards its lines are closed and report nothing.</summary>
         public void RemoveVirtualLine(ATTVirtualLine a_vline)
         {
             lock (Lock)
                 m_virtualLines.Remove(a_vline);
             foreach (var connection in Connections)
                 connection.RaiseVirtualLineRemove(a_vline);
+            a_vline.Reset();
         }
 
         public IATTVirtualLine FindVirtualLine(ATGuid a_guid) => a_guid == SystemLine.Guid ? SystemLine : VirtualLines.FirstOrDefault(x => x.Guid == a_guid);
