@@ -758,7 +758,7 @@ namespace CALBEREL.Atlas.Telephony
                 switch (a_type)
                 {
                     case enumCallNumbers.Partner: return Partner;
-                    case enumCallNumbers.UserAddress: return new ATTCallParty(a_type, Line.AddressNumber, null, 0);
+                    case enumCallNumbers.CallerLine: return new ATTCallParty(a_type, Line.AddressNumber, Line.Name, 0);
                     case enumCallNumbers.CSA_REDIRECTING_NUMBER: return m_redirecting.LastOrDefault() ?? new ATTCallParty(a_type, ATTCallNumber.Empty, null, 0);
                     case enumCallNumbers.CSA_REDIRECTION_NUMBER: return m_redirection ?? new ATTCallParty(a_type, ATTCallNumber.Empty, null, 0);
                     default: return new ATTCallParty(a_type, ATTCallNumber.Empty, null, 0);
@@ -815,7 +815,6 @@ namespace CALBEREL.Atlas.Telephony
                     FmcLine = line.IsFmcLine(),
                 };
                 serial.SetCallParty(Partner);
-                serial.SetCallParty(new ATTCallParty(enumCallNumbers.UserAddress, line.AddressNumber, line.VirtualLine.Name, 0));
                 serial.SetCallParty(new ATTCallParty(enumCallNumbers.CallerLine, line.AddressNumber, line.Name, 0));
                 foreach (var hop in m_redirecting)
                     serial.AddCallParty(hop);
@@ -897,7 +896,7 @@ namespace CALBEREL.Atlas.Telephony
             if ((TransferModes & enumTransferModes.Redirect) == 0)
                 throw new InvalidOperationException("call cannot be redirected in state " + State);
             var target = ((ATTVirtualLine)Line.VirtualLine).Server.FindLine(a_destination.DisplayNumber);
-            SetRedirection(a_destination, target?.VirtualLine.Name, enumCallStateFlags.ModeRedirect);
+            SetRedirection(a_destination, target?.VirtualLine.Name, 0);
             Change(enumCallStates.Idle);
             if (target != null)
             {

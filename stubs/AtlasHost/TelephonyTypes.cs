@@ -50,10 +50,10 @@ namespace CALBEREL.Atlas.Telephony
 
         // call mode: one value of the mode field
         ModeMask = 0xF000,
-        ModeRedirect = 0x1000,
-        TransferConsult = 0x2000,
-        ConferenceConsult = 0x3000,
-        BridgeConsult = 0x4000,
+        TransferConsult = 0x1000,
+        ModeRedirect = TransferConsult,
+        ConferenceConsult = 0x2000,
+        BridgeConsult = 0x3000,
 
         FirstOnhold = 0x10000,
 
@@ -95,10 +95,10 @@ namespace CALBEREL.Atlas.Telephony
         SecondParty = Partner,
         CallerParty = Partner,
         UserAddress = 0x2,
-        MainParty = UserAddress,
         CSA_REDIRECTING_NUMBER = 0x4,
         CSA_REDIRECTION_NUMBER = 0x8,
         CallerLine = 0x10,
+        MainParty = CallerLine,
         CalledParty = 0x20,
         ConnectedParty = 0x40,
         IncomingCaller = 0x80,
