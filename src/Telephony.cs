@@ -210,12 +210,11 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
             if (cts.Call.TimeConnected != DateTime.MinValue) {
               efjournalEntry2.DtConnected = cts.Call.TimeConnected;
             }
-            // This uses .Seconds, the 0–59 component, unlike the parent's TotalSeconds. For
-            // example, 75 s gives 15 here and 75 for the parent.
+            // Whole seconds, as for the parent: 75 s gives 75.
             efjournalEntry2
-                .ResponceTimeInSeconds = (cts.Call.TimeConnected - cts.Call.TimeStarted)
+                .ResponceTimeInSeconds = (int)(cts.Call.TimeConnected - cts.Call.TimeStarted)
                                              .Duration()
-                                             .Seconds;
+                                             .TotalSeconds;
             CallTag tag2 = CallTag.Lookup(cts.Call);
             efjournalEntry2
                 .SetSecondsConnected(tag2.CtiConferenceTimeSpan,

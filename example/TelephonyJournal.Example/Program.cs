@@ -284,7 +284,8 @@ namespace TelephonyJournal.Example
                     break;
                 case "call":
                 {
-                    var call = m_server.NewCall(Line(t[2]), t[3] == "in", new ATTCallNumber(t.Count > 4 && !t[4].Contains('=') ? t[4] : ""), o.TryGetValue("name", out var name) ? name : null, o.TryGetValue("callid", out var callId) ? callId : null);
+                    var started = o.TryGetValue("ago", out var ago) ? DateTime.UtcNow.AddSeconds(-double.Parse(ago)) : (DateTime?)null;
+                    var call = m_server.NewCall(Line(t[2]), t[3] == "in", new ATTCallNumber(t.Count > 4 && !t[4].Contains('=') ? t[4] : ""), o.TryGetValue("name", out var name) ? name : null, o.TryGetValue("callid", out var callId) ? callId : null, started);
                     m_calls[t[1]] = call;
                     break;
                 }

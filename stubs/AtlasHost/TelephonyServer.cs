@@ -356,10 +356,10 @@ namespace CALBEREL.Atlas.Telephony
                 return m_numberTypes.TryGetValue(a_number.DisplayNumber, out var type) ? type : ATTInternalNumberType.ATTIN_UNKNOWN;
         }
 
-        /// <summary>A call as the server sees it appear on a line.</summary>
-        public ATTCall NewCall(ATTLine a_line, bool a_incoming, ATTCallNumber a_partner, string a_partnerName, string a_callId = null)
+        /// <summary>A call as the server sees it appear on a line; it may have started earlier elsewhere.</summary>
+        public ATTCall NewCall(ATTLine a_line, bool a_incoming, ATTCallNumber a_partner, string a_partnerName, string a_callId = null, DateTime? a_started = null)
         {
-            var call = new ATTCall(a_line, a_incoming, new ATTCallParty(enumCallNumbers.Partner, a_partner, a_partnerName, 0), a_callId);
+            var call = new ATTCall(a_line, a_incoming, new ATTCallParty(enumCallNumbers.Partner, a_partner, a_partnerName, 0), a_callId, a_started);
             a_line.AddCall(call);
             return call;
         }
@@ -699,12 +699,12 @@ namespace CALBEREL.Atlas.Telephony
         enumCallStates m_statesSeen;
         DateTime? m_conferenceStart;
 
-        internal ATTCall(ATTLine a_line, bool a_incoming, ATTCallParty a_partner, string a_callId)
+        internal ATTCall(ATTLine a_line, bool a_incoming, ATTCallParty a_partner, string a_callId, DateTime? a_started = null)
         {
             Line = a_line;
             Guid = ATGuid.NewGuid();
             CallID = a_callId ?? Guid.ToString();
-            TimeStarted = DateTime.UtcNow;
+            TimeStarted = a_started ?? DateTime.UtcNow;
             State = a_incoming ? enumCallStates.Offered : enumCallStates.Other;
             m_statesSeen = State;
             Flags = a_incoming ? enumCallStateFlags.Incoming : enumCallStateFlags.Outgoing;
