@@ -36,11 +36,12 @@ namespace TelephonyJournal.Example
     {
         readonly ATTServer m_server = new ATTServer();
         readonly ATTConfigStore m_config = new ATTConfigStore();
-        readonly ATUserManager m_users = new ATUserManager();
-        readonly ATUserLanguageManager m_languages = new ATUserLanguageManager();
-        readonly ATCCSrvManager m_clientConfig = new ATCCSrvManager();
+        // The module keeps these four once it has fetched them, so they live as long as the process.
+        static readonly ATUserManager m_users = new ATUserManager();
+        static readonly ATUserLanguageManager m_languages = new ATUserLanguageManager();
+        static readonly ATCCSrvManager m_clientConfig = new ATCCSrvManager();
+        static readonly MessageStoreMailSender m_mail = new MessageStoreMailSender();
         readonly JournalManager m_journal = new JournalManager();
-        readonly MessageStoreMailSender m_mail = new MessageStoreMailSender();
         readonly PNManagerServer m_push = new PNManagerServer();
         readonly CCInfoServer m_callCenter = new CCInfoServer();
         readonly ATConferenceDatabase m_conferenceDb = new ATConferenceDatabase();
@@ -81,7 +82,7 @@ namespace TelephonyJournal.Example
         public ATGuid UserGuid(string a_id) => m_userIds.TryGetValue(a_id, out var user) ? user.ObjectGuid : new ATGuid(a_id);
         public VDRecord Contact(string a_id) => m_contacts[a_id];
 
-        static List<string> Tokens(string a_line) => Regex.Matches(a_line, "\"[^\"]*\"|\\S+").Cast<Match>().Select(m => m.Value.Trim('"')).ToList();
+        static List<string> Tokens(string a_line) => Regex.Matches(a_line, "(?:[^\\s\"]+|\"[^\"]*\")+").Cast<Match>().Select(m => m.Value.Replace("\"", "")).ToList();
 
         static Dictionary<string, string> Options(IEnumerable<string> a_tokens) => a_tokens.Where(x => x.Contains('=')).ToDictionary(x => x.Substring(0, x.IndexOf('=')), x => x.Substring(x.IndexOf('=') + 1));
 
@@ -195,7 +196,7 @@ namespace TelephonyJournal.Example
                     break;
                 case "user":
                 {
-                    var user = new ATUserSerial { ObjectGuid = ATGuid.NewGuid(), ObjectName = t[1], FirstName = t[2], LastName = t[3], TelephoneNumber = t[4] };
+                    var user = new ATUserSerial { ObjectGuid = ATGuid.NewGuid(), ObjectName = t[1], FirstName = t[2], LastName = t[3], TelephoneNumber = t[4], IsNormalUser = !t.Contains("service") };
                     user.Email = o.TryGetValue("email", out var mail) ? mail : null;
                     user.XmppAddress = o.TryGetValue("xmpp", out var xmpp) ? xmpp : null;
                     m_userIds[t[1]] = user;

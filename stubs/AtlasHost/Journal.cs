@@ -134,15 +134,18 @@ namespace CALBEREL.Atlas.Journal
                 return m_selections.TryGetValue(Tuple.Create(a_owner, a_key.Item4), out var selection) ? selection : null;
         }
 
+        /// <summary>Adds the entry; an entry with the same guid is replaced in its place.</summary>
         public void Insert(EfJournalEntry a_entry)
         {
             lock (m_entries)
             {
-                if (m_entries.Any(x => x.ObjectGuid == a_entry.ObjectGuid))
-                    throw new InvalidOperationException($"journal entry {a_entry.ObjectGuid} exists");
                 a_entry.DtModified = DateTime.UtcNow;
                 a_entry.ResolvePartnerUser();
-                m_entries.Add(a_entry);
+                int index = m_entries.FindIndex(x => x.ObjectGuid == a_entry.ObjectGuid);
+                if (index < 0)
+                    m_entries.Add(a_entry);
+                else
+                    m_entries[index] = a_entry;
             }
         }
 
@@ -417,9 +420,10 @@ namespace CALBEREL.Atlas.EfDataModel
             ComState = (int)state;
         }
 
-        /// <summary>The journal joins the partner's user contact when the entry links one.</summary>
+        /// <summary>The journal joins the partner's user contact where the entry or a child links one.</summary>
         internal void ResolvePartnerUser()
         {
+            ChildrenJournalEntries?.ForEach(x => x.ResolvePartnerUser());
             if (FkPartnerUserContact.HasValue && PartnerUserContact?.ObjectGuid != FkPartnerUserContact)
             {
                 var users = Loader.ATLoaderServices.GetObject(Loader.ATLoaderServices.ModuleIdAtlas, Loader.ATLoaderServices.ObjectNameUserManager) as User.IATUserManager;
