@@ -394,7 +394,7 @@ namespace TelephonyJournal.Example
 
         CALBEREL.Atlas.Telephony.Telephony Services => (CALBEREL.Atlas.Telephony.Telephony)m_module.GetObject("TelephonyServices") ?? throw new InvalidOperationException("TelephonyServices not available");
 
-        /// <summary>queuecall &lt;id&gt; queue= number= caller= agents=u1,u2 [connected=u1] [ring=s] [talk=s] [control=..] [outgoing]</summary>
+        /// <summary>queuecall &lt;id&gt; queue= number= caller= agents=u1,u2 [connected=u1] [ring=s] [talk=s] [control=..] [changed=..] [outgoing]</summary>
         void QueueCall(List<string> t, Dictionary<string, string> o)
         {
             var now = DateTime.UtcNow;
@@ -411,7 +411,7 @@ namespace TelephonyJournal.Example
                 CallerType = t.Contains("outgoing") ? ATCallCenterCallType.Outgoing : ATCallCenterCallType.Incoming,
                 Start = start,
                 End = now,
-                EventChangedFlags = ATCallCenterEventChangedFlags.CallInfoLines,
+                EventChangedFlags = Flags<ATCallCenterEventChangedFlags>(o.TryGetValue("changed", out var changed) ? changed : "CallInfoLines"),
                 JournalControlFlags = Flags<ATCallCenterJournalInfoControl>(o.TryGetValue("control", out var control) ? control : ""),
             };
             foreach (var agent in o["agents"].Split(','))

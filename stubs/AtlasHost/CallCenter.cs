@@ -10,10 +10,10 @@ namespace CALBEREL.Atlas.CallCenter.Info
     [Flags]
     public enum ATCallCenterJournalInfoControl
     {
-        AnsweredCall = 0x1,
-        QueueLooping = 0x2,
-        AgentConnectedLooping = 0x4,
-        NoAgentConnectedLooping = 0x8,
+        QueueLooping = 0x1,
+        AnsweredCall = QueueLooping,
+        AgentConnectedLooping = 0x2,
+        NoAgentConnectedLooping = 0x4,
     }
 
     [Flags]
