@@ -449,7 +449,6 @@ namespace TelephonyJournal.Example
                 };
                 call.FlagsHistory = call.Flags;
                 call.SetCallParty(new ATTCallNumber(spec[1]), enumCallNumbers.Partner);
-                call.SetCallParty(line.AddressNumber, enumCallNumbers.UserAddress);
                 calls.Add(call);
             }
             m_journalSync.RaiseSync(line.VirtualLine.Guid, line.Guid, calls);
@@ -469,7 +468,7 @@ namespace TelephonyJournal.Example
         {
             var followUps = e.CallSerial?.FollowUp.Select(x => x.ToString()).ToList() ?? new List<string>();
             Console.WriteLine($"{a_indent}{UserName(e.FkUserProxyGuid)}: {e.ComType} {(ATComStateEnum)e.ComState}({e.ComState}) {(e.IncomingCall == true ? "in" : "out")} {(e.IsNew ? "new" : "old")} {(e.IsRead ? "read" : "unread")}"
-                + $" line={e.CallSerial?.LineAddress} partner={e.PartnerCallNumber} {PartnerName(e)} secs={e.SecondsConnected?.ToString() ?? "-"} resp={e.ResponceTimeInSeconds}"
+                + $" {e.TimeStarted.ToLocalTime():HH:mm:ss} line={e.CallSerial?.LineAddress} partner={e.PartnerCallNumber} {PartnerName(e)} secs={e.SecondsConnected?.ToString() ?? "-"} resp={e.ResponceTimeInSeconds}"
                 + (e.CallSerial?.GetCallParty(enumCallNumbers.UserAddress, true) is ATTCallParty user ? $" user={user}" : "")
                 + (e.MemberRoles != 0 ? $" roles={e.MemberRoles}" : "") + (e.Subject != null ? $" subject='{e.Subject}'" : "") + (e.SessionId != null ? $" session={e.SessionId}" : "")
                 + (e.CallSerial?.Agents != null ? $" agents={e.CallSerial.Agents.Count}" : "") + (followUps.Count > 0 ? $" followups=[{string.Join("; ", followUps)}]" : ""));
