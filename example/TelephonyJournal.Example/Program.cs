@@ -547,7 +547,8 @@ namespace TelephonyJournal.Example
                             return $"{ex.InnerException.GetType().Name}: {ex.InnerException.Message}";
                         }
                     }
-                    Console.WriteLine($"  name={Call("GetUserName")}; email={Call("GetUserEMail")}; language={Call("GetUserLanguage")}; template={Call("GetUserConfig")}");
+                    var name = Call("GetUserName");
+                    Console.WriteLine(name.Contains("Exception") ? "  " + name : $"  name={name}; email={Call("GetUserEMail")}; language={Call("GetUserLanguage")}; template={Call("GetUserConfig")}");
                     break;
                 }
                 default:
