@@ -150,9 +150,12 @@ namespace TelephonyJournal.Example
         {
             m_module.Stop();
             var state = WaitForState(ATModuleState.ModuleStopped, 10);
+            // The queue shuts down on a thread of its own: it takes jobs again once the worker has
+            // ended, and clears itself a moment later. A module started before that loses jobs.
             var until = DateTime.UtcNow.AddSeconds(10);
             while (!JobQueue.OneInstance.AddJob(new Job(JobID.ClearStateInfo)) && DateTime.UtcNow < until)
                 Thread.Sleep(50);
+            Thread.Sleep(200);
             return state;
         }
 
@@ -506,7 +509,8 @@ namespace TelephonyJournal.Example
                     break;
                 case "lines":
                     foreach (var line in m_lines)
-                        Console.WriteLine($"  line {line.Key}: {((line.Value as ATTLine)?.IsOpen ?? (line.Value as ATTConferenceLine).IsOpen ? "open" : "closed")}, virtual line {(line.Value.VirtualLine.IsInitialized ? "initialized" : "not initialized")}");
+                        Console.WriteLine($"  line {line.Key}: {((line.Value as ATTLine)?.IsOpen ?? (line.Value as ATTConferenceLine).IsOpen ? "open" : "closed")}, virtual line {(line.Value.VirtualLine.IsInitialized ? "initialized" : "not initialized")}"
+                            + string.Concat(((line.Value as ATTLine)?.CallList ?? new ATTCallList(new IATTCall[0])).Select(x => $", call {m_calls.FirstOrDefault(c => c.Value == x).Key ?? "from " + x.CallNumber(enumCallNumbers.Partner)} {x.State}")));
                     break;
                 case "push":
                     Console.WriteLine($"  push notifications: {m_push.Queued.Count}");
