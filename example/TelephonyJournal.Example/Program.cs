@@ -472,7 +472,7 @@ namespace TelephonyJournal.Example
             var followUps = e.CallSerial?.FollowUp.Select(x => x.ToString()).ToList() ?? new List<string>();
             Console.WriteLine($"{a_indent}{UserName(e.FkUserProxyGuid)}: {e.ComType} {(ATComStateEnum)e.ComState}({e.ComState}) {(e.IncomingCall == true ? "in" : "out")} {(e.IsNew ? "new" : "old")} {(e.IsRead ? "read" : "unread")}"
                 + $" {e.TimeStarted.ToLocalTime():HH:mm:ss} line={e.CallSerial?.LineAddress} partner={e.PartnerCallNumber} {PartnerName(e)} secs={e.SecondsConnected?.ToString() ?? "-"} resp={e.ResponceTimeInSeconds}"
-                + (e.CallSerial?.GetCallParty(enumCallNumbers.UserAddress, true) is ATTCallParty user ? $" user={user}" : "")
+                + (e.CallSerial?.GetCallParty(enumCallNumbers.UserAddress, true) is ATTCallParty user ? $" user={user}" : "") + (e.ManuallyChanged ? " (contact picked by hand)" : "")
                 + (e.MemberRoles != 0 ? $" roles={e.MemberRoles}" : "") + (e.Subject != null ? $" subject='{e.Subject}'" : "") + (e.SessionId != null ? $" session={e.SessionId}" : "")
                 + (e.CallSerial?.Agents != null ? $" agents={e.CallSerial.Agents.Count}" : "") + (followUps.Count > 0 ? $" followups=[{string.Join("; ", followUps)}]" : ""));
             foreach (var child in e.ChildrenJournalEntries ?? new List<EfJournalEntry>())

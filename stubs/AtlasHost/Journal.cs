@@ -373,7 +373,6 @@ namespace CALBEREL.Atlas.EfDataModel
         public Guid? FkPartnerUserContact { get; set; }
         public EfUserContact PartnerUserContact { get; private set; }
         public List<EfJournalEntry> ChildrenJournalEntries { get; set; }
-        public IReadOnlyList<EfJournalContact> JournalContacts => m_contacts;
         public EfJournalContact PartnerJournalContact => m_contacts.FirstOrDefault(x => x.ObjectGuid == FkPartnerJournalContact);
 
         public void AddJournalContact(EfJournalContact a_contact)

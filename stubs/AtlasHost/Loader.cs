@@ -27,7 +27,6 @@ namespace CALBEREL.Atlas.Loader
 
     public enum ATModuleInitResult
     {
-        ModuleOk = 0,
         ModuleRestart = 1,
     }
 

@@ -50,8 +50,6 @@ namespace CALBEREL.Atlas.Security
 
         readonly List<Assembly> m_assemblies = new List<Assembly>();
 
-        public IReadOnlyList<Assembly> Assemblies => m_assemblies;
-
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RegisterAssembly()
         {

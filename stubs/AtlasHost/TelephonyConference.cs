@@ -11,7 +11,6 @@ namespace CALBEREL.Atlas.Telephony.Conference
 {
     public enum enumConferenceRoomStates
     {
-        CONFERENCE_ROOM_RUNNING = 0,
         CONFERENCE_ROOM_FINISHED = 1,
     }
 
@@ -40,15 +39,13 @@ namespace CALBEREL.Atlas.Telephony.Conference
 
     public class ATTConferenceRoomEventArgs : EventArgs
     {
-        public ATTConferenceRoomEventArgs(ATTConferenceRoom a_room, enumConferenceRoomStates a_old, enumConferenceRoomStates a_new)
+        public ATTConferenceRoomEventArgs(ATTConferenceRoom a_room, enumConferenceRoomStates a_new)
         {
             Room = a_room;
-            OldState = a_old;
             NewState = a_new;
         }
 
         public ATTConferenceRoom Room { get; }
-        public enumConferenceRoomStates OldState { get; }
         public enumConferenceRoomStates NewState { get; }
     }
 
@@ -145,7 +142,6 @@ namespace CALBEREL.Atlas.Telephony.Conference
         public string MemberPin { get; }
         public DateTime TimeStarted { get; }
         public DateTime TimeFinished { get; private set; }
-        public enumConferenceRoomStates State { get; private set; }
         public List<ATTConferenceMember> Members { get; } = new List<ATTConferenceMember>();
         public object Tag { get; set; }
 
@@ -167,9 +163,7 @@ namespace CALBEREL.Atlas.Telephony.Conference
             TimeFinished = DateTime.UtcNow;
             foreach (var member in Members.ToList().Where(x => !x.IsIdle))
                 member.Change(enumConferenceMemberStates.Removed, 0, 0);
-            var old = State;
-            State = enumConferenceRoomStates.CONFERENCE_ROOM_FINISHED;
-            OnRoomChange?.Invoke(this, new ATTConferenceRoomEventArgs(this, old, State));
+            OnRoomChange?.Invoke(this, new ATTConferenceRoomEventArgs(this, enumConferenceRoomStates.CONFERENCE_ROOM_FINISHED));
         }
 
         internal void Remove(ATTConferenceMember a_member)

@@ -192,9 +192,7 @@ namespace CALBEREL.Atlas.Telephony
 
     public class ATTService : IDisposable
     {
-        readonly ATServerObjects m_objects;
-
-        public ATTService(ATServerObjects a_objects) { m_objects = a_objects; }
+        public ATTService(ATServerObjects a_objects) { }
 
         public CnoServiceClass GetCnoService(ATGuid a_guid) => new CnoServiceClass(a_guid);
 
@@ -336,8 +334,6 @@ namespace CALBEREL.Atlas.Telephony
                 connection.RaiseVirtualLineRemove(a_vline);
             a_vline.Reset();
         }
-
-        public IATTVirtualLine FindVirtualLine(ATGuid a_guid) => a_guid == SystemLine.Guid ? SystemLine : VirtualLines.FirstOrDefault(x => x.Guid == a_guid);
 
         /// <summary>The line with this address, if any user's virtual line holds one.</summary>
         public ATTLine FindLine(string a_address) => VirtualLines.SelectMany(x => x.Lines).OfType<ATTLine>().FirstOrDefault(x => x.Address == a_address);
@@ -579,7 +575,6 @@ namespace CALBEREL.Atlas.Telephony
         public bool IsInService { get; set; }
         public enumFeatures Features { get; set; }
         public object Tag { get; set; }
-        public ATTEventFilter Filter { get; private set; }
 
         /// <summary>Partner numbers of the mobile device behind an FMC line; null for other lines.</summary>
         public List<ATTCallNumber> FmcDevicePartnerNumbers { get; set; }
@@ -602,11 +597,7 @@ namespace CALBEREL.Atlas.Telephony
         /// <summary>Idle unless a call on it is talking, held or dialing; ringing leaves it idle.</summary>
         public ATTLineStates State => Snapshot().Any(x => (x.State & (enumCallStates.Connected | enumCallStates.Onhold | enumCallStates.Ringback | enumCallStates.Other)) != 0) ? ATTLineStates.InUse : ATTLineStates.Idle;
 
-        public void Open(ATTEventFilter a_filter, object a_context)
-        {
-            Filter = a_filter;
-            IsOpen = true;
-        }
+        public void Open(ATTEventFilter a_filter, object a_context) => IsOpen = true;
 
         public void Close(object a_context)
         {
@@ -919,7 +910,6 @@ namespace CALBEREL.Atlas.Telephony.Fmc
 {
     public enum ATTFmcDeviceTypes
     {
-        NONE = 0,
         MOBILE = 1,
     }
 

@@ -200,10 +200,9 @@ namespace CALBEREL.Atlas.Telephony
     [Flags]
     public enum enumVirtualLineChange
     {
-        NAME = 0x1,
-        NUMBER = 0x2,
-        MSN = 0x4,
-        PASSWORD = 0x8,
+        NUMBER = 0x1,
+        MSN = 0x2,
+        PASSWORD = 0x4,
     }
 
     public enum ATTInternalNumberType
@@ -433,12 +432,8 @@ namespace CALBEREL.Atlas.Telephony
         Dictionary<enumCallNumbers, List<ATTCallParty>> m_parties = new Dictionary<enumCallNumbers, List<ATTCallParty>>();
         List<ATTCallFollowUp> m_followUps = new List<ATTCallFollowUp>();
 
-        public ATTCallSerial(enumCallNumberFormat a_format)
-        {
-            NumberFormat = a_format;
-        }
+        public ATTCallSerial(enumCallNumberFormat a_format) { }
 
-        public enumCallNumberFormat NumberFormat { get; }
         public ATGuid Guid { get; set; }
         public string CallID { get; set; }
         public enumCallStates State { get; set; }
