@@ -150,13 +150,20 @@ namespace TelephonyJournal.Example
         {
             m_module.Stop();
             var state = WaitForState(ATModuleState.ModuleStopped, 10);
-            // The queue shuts down on a thread of its own: it takes jobs again once the worker has
-            // ended, and clears itself a moment later. A module started before that loses jobs.
+            WaitForJobQueueShutdown();
+            return state;
+        }
+
+        /// <summary>
+        /// The job queue shuts down on a thread of its own: it takes jobs again once its worker has
+        /// ended, and clears itself a moment later. A module started before that loses its jobs.
+        /// </summary>
+        public static void WaitForJobQueueShutdown()
+        {
             var until = DateTime.UtcNow.AddSeconds(10);
             while (!JobQueue.OneInstance.AddJob(new Job(JobID.ClearStateInfo)) && DateTime.UtcNow < until)
                 Thread.Sleep(50);
             Thread.Sleep(200);
-            return state;
         }
 
         ATModuleState WaitForState(ATModuleState a_state, double a_seconds)

@@ -106,14 +106,14 @@ namespace CALBEREL.Atlas
         void OnEventError(Delegate a_delegate, Exception a_error);
     }
 
-    /// <summary>Fires client delegates on the thread pool and reports the outcome back.</summary>
+    /// <summary>Fires client delegates on a thread of their own and reports the outcome back.</summary>
     public class ATAsyncLowPrioEvent
     {
         public static readonly ATAsyncLowPrioEvent Global = new ATAsyncLowPrioEvent();
 
         public void FireAndCallback(IATAsyncLowPrioEventCallback a_callback, Delegate a_delegate, params object[] a_args)
         {
-            ThreadPool.QueueUserWorkItem(_ =>
+            new Thread(() =>
             {
                 object result;
                 try
@@ -131,7 +131,7 @@ namespace CALBEREL.Atlas
                     return;
                 }
                 a_callback.OnEventFinished(a_delegate, result);
-            });
+            }) { IsBackground = true }.Start();
         }
     }
 

@@ -395,14 +395,18 @@ namespace CALBEREL.Atlas.Telephony
         public int Count => All.Count;
         public IATTVirtualLine this[int a_index] => All[a_index];
 
+        /// <summary>Connects on a thread of its own, as the client library does, then reports it.</summary>
         public Task ConnectAsync(object a_context)
         {
-            return Task.Run(() =>
+            var done = new TaskCompletionSource<bool>();
+            new Thread(() =>
             {
                 m_server.Attach(this);
                 IsConnected = true;
                 OnConnect?.Invoke(this);
-            });
+                done.SetResult(true);
+            }) { IsBackground = true }.Start();
+            return done.Task;
         }
 
         /// <summary>Ends the session: the client's view of lines and calls is torn down.</summary>
@@ -759,18 +763,15 @@ namespace CALBEREL.Atlas.Telephony
 
         public ATTCallNumber CallNumber(enumCallNumbers a_type) => CallParty(a_type).Number;
 
-        public Task<ATTCallNumber> GetValidPartnerNumberFromHistoryAsync(ATTCallNumberFilter a_filter)
+        /// <summary>The newest partner number the filter accepts, or null.</summary>
+        public async Task<ATTCallNumber> GetValidPartnerNumberFromHistoryAsync(ATTCallNumberFilter a_filter)
         {
-            var history = PartnerNumberHistory.Reverse().ToList();
-            return Task.Run(async () =>
+            foreach (var number in PartnerNumberHistory.Reverse().ToList())
             {
-                foreach (var number in history)
-                {
-                    if (await a_filter(number))
-                        return number;
-                }
-                return null;
-            });
+                if (await a_filter(number))
+                    return number;
+            }
+            return null;
         }
 
         public ATTCallParty GetPartnerPartyFromHistory(ATTCallNumber a_number)

@@ -88,8 +88,7 @@ namespace TelephonyJournal.Tests
             queue.AddJob(new RecordingJob("last", log));
             Assert.True(late.WaitDone(TimeSpan.FromSeconds(5), false));
             queue.Shutdown(true);
-            while (!queue.AddJob(new Job(JobID.ClearStateInfo)))
-                Thread.Sleep(20);
+            Host.WaitForJobQueueShutdown();
             Assert.Equal(new[] { "first", "dependent1", "dependent2", "last", "early", "late" }, log);
         }
     }

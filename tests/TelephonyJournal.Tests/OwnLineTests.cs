@@ -9,7 +9,16 @@ using Xunit;
 namespace TelephonyJournal.Tests
 {
     [CollectionDefinition("module", DisableParallelization = true)]
-    public class ModuleCollection { }
+    public class ModuleCollection : ICollectionFixture<ModuleLog> { }
+
+    /// <summary>
+    /// The module's log goes to module.log beside the tests: the test host drains its own stderr
+    /// too slowly, and a full pipe would block the module's threads while they log.
+    /// </summary>
+    public sealed class ModuleLog
+    {
+        public ModuleLog() => CALBEREL.Atlas.Log.ATLoggingEx.Output = new System.IO.StreamWriter(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "module.log")) { AutoFlush = true };
+    }
 
     /// <summary>Starts the module under the example's host with a user u1 on line l1 (201).</summary>
     public sealed class RunningHost : IDisposable
