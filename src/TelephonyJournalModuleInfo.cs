@@ -91,13 +91,14 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 SetState(ATModuleState.ModuleStarting);
                 m_errorInfo = "";
 
+                // The mail sender is running before Job_Start, whose failure stops it again.
+                m_missedCallMailSender = new MissedCallMailSender(this);
+                GetMissedCallMailSender.Start();
+
                 JobQueue.OneInstance.Init(this);
                 // Start work runs inside the job queue; on failure the queue is shut down and the
                 // error is reported through the state.
                 JobQueue.OneInstance.AddJob(new Job_Start());
-
-                m_missedCallMailSender = new MissedCallMailSender(this);
-                GetMissedCallMailSender.Start();
             }
             catch (Exception ex)
             {
@@ -121,9 +122,9 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 // set the concurrent shutdown request immediately to prevent starting parallel operations (do not attempt to cancel them)
                 JobQueue.OneInstance.Shutdown(false);
 
-                // The mail sender is stopped here, outside the queue, and may be recreated later
-                // by InitJournal.
-                GetMissedCallMailSender.Stop();
+                // The mail sender is stopped here, outside the queue, unless Job_Stop already has;
+                // it may be recreated later by InitJournal.
+                GetMissedCallMailSender?.Stop();
                 m_missedCallMailSender = null;
             }
             catch (Exception ex)

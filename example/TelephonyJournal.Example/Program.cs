@@ -169,7 +169,7 @@ namespace TelephonyJournal.Example
         ATModuleState WaitForState(ATModuleState a_state, double a_seconds)
         {
             var until = DateTime.UtcNow.AddSeconds(a_seconds);
-            while (m_module.State != a_state && DateTime.UtcNow < until)
+            while (m_module.State != a_state && m_module.State != ATModuleState.ModuleError && DateTime.UtcNow < until)
                 Thread.Sleep(50);
             return m_module.State;
         }

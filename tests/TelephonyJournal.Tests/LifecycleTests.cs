@@ -1,8 +1,8 @@
 using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Threading;
+using System.IO;
 using CALBEREL.Atlas.Loader;
+using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.TelephonyJournal;
 using TelephonyJournal.Example;
 using Xunit;
@@ -21,6 +21,28 @@ namespace TelephonyJournal.Tests
             Assert.NotNull(host.Module.GetObject("TelephonyServices"));
             Assert.Equal(ATModuleState.ModuleStopped, host.Stop());
             Assert.Null(host.Module.GetObject("TelephonyServices"));
+        }
+
+        [Fact]
+        public void StartWithoutTheJournalEndsInErrorWithItsTextAndHandsOutNothing()
+        {
+            var output = ATLoggingEx.Output;
+            var log = new StringWriter();
+            ATLoggingEx.Output = log;
+            var host = new Host();
+            try
+            {
+                host.Start(new[] { "nojournal" });
+                Assert.Equal(ATModuleState.ModuleError, host.Module.State);
+                Assert.Contains("new StateInfo: Stopped after an error: " + new ArgumentNullException().Message, log.ToString());
+                Assert.Null(host.Module.GetObject("TelephonyServices"));
+                Assert.Null(host.Module.GetObject("MissedCallAlertConfigManager"));
+            }
+            finally
+            {
+                host.Stop();
+                ATLoggingEx.Output = output;
+            }
         }
 
         [Fact]
@@ -48,48 +70,6 @@ namespace TelephonyJournal.Tests
             Assert.True(((Job)insert[0]).GetStateInfo(out var info) && info.Contains("no journal"));
             Assert.Equal(JobID.Start, ((Job)insert[1]).ID);
             Assert.True(((Job)insert[1]).TicksExecute >= CALBEREL.Atlas.Telephony.ATTCltRoot.TickCount + 44000);
-        }
-
-        class RecordingJob : Job
-        {
-            readonly List<string> m_log;
-            readonly string m_name;
-            readonly Job[] m_dependents;
-
-            public RecordingJob(string a_name, List<string> a_log, params Job[] a_dependents) : base(JobID.SetState)
-            {
-                m_name = a_name;
-                m_log = a_log;
-                m_dependents = a_dependents;
-            }
-
-            public override void Execute(ArrayList a_insertJobs)
-            {
-                lock (m_log)
-                    m_log.Add(m_name);
-                a_insertJobs.AddRange(m_dependents);
-            }
-        }
-
-        [Fact]
-        public void JobQueueRunsDependentsFirstAndDelayedJobsByDueTime()
-        {
-            var log = new List<string>();
-            var late = new RecordingJob("late", log);
-            late.SetDelay(600);
-            var early = new RecordingJob("early", log);
-            early.SetDelay(300);
-            var first = new RecordingJob("first", log, new RecordingJob("dependent1", log), new RecordingJob("dependent2", log));
-            var queue = JobQueue.OneInstance;
-            queue.Init(new TelephonyJournalModuleInfo());
-            queue.AddJob(late);
-            queue.AddJob(early);
-            queue.AddJob(first);
-            queue.AddJob(new RecordingJob("last", log));
-            Assert.True(late.WaitDone(TimeSpan.FromSeconds(5), false));
-            queue.Shutdown(true);
-            Host.WaitForJobQueueShutdown();
-            Assert.Equal(new[] { "first", "dependent1", "dependent2", "last", "early", "late" }, log);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using CALBEREL.Atlas;
 using CALBEREL.Atlas.ClientConfig;
 using CALBEREL.Atlas.EfDataModel;
 using CALBEREL.Atlas.Journal;
@@ -55,6 +56,22 @@ namespace TelephonyJournal.Tests
                 QueueBehindLicenceCheck(host, "u8", entries[0], null);
                 QueueBehindLicenceCheck(host, "u9", entries[1], null);
                 Assert.DoesNotContain(host.Host.Mail.Outbox, x => x.To == "u8@example.org" || x.To == "u9@example.org");
+            }
+        }
+
+        [Fact]
+        public void ConfigManagerOfTheModuleAnswersForUsersAndRefusesReservedIds()
+        {
+            using (var host = new RunningHost())
+            {
+                host.Run("user u6 Bernd Kurz 206 email=u6@example.org lang=de", "notify u6 email=on");
+                var manager = Assert.IsType<MissedCallConfigManager>(host.Host.Module.GetObject("MissedCallAlertConfigManager"));
+                var user = host.Host.UserGuid("u6");
+                Assert.Equal("Bernd Kurz", manager.GetUserName(user));
+                Assert.Equal("u6@example.org", manager.GetUserEMail(user));
+                Assert.Equal("de", manager.GetUserLanguage(user));
+                Assert.True(manager.GetUserConfig(user).NotificationEMail);
+                Assert.Throws<MissedCallAlertInvalidUserGuidException>(() => manager.GetUserEMail(new ATGuid("00000000-0000-0000-0000-000000000003")));
             }
         }
 

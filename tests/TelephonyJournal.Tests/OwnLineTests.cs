@@ -52,7 +52,7 @@ namespace TelephonyJournal.Tests
             return Host.Journal.Entries.ToArray();
         }
 
-        public void Dispose() => Host.Stop();
+        public void Dispose() => Assert.Equal(CALBEREL.Atlas.Loader.ATModuleState.ModuleStopped, Host.Stop());
     }
 
     [Collection("module")]
