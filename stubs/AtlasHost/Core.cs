@@ -195,11 +195,7 @@ namespace CALBEREL.Atlas.Config
 {
     public static class ATConfigFile
     {
-        static long s_resetCounter;
-
-        public static long ConfigFileResetCounter => Interlocked.Read(ref s_resetCounter);
-
-        /// <summary>Tells readers that the configuration file has changed.</summary>
-        public static void Reset() => Interlocked.Increment(ref s_resetCounter);
+        /// <summary>Counts the resets of the configuration file; the stand-in host never resets it.</summary>
+        public static long ConfigFileResetCounter { get; }
     }
 }

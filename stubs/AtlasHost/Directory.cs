@@ -74,14 +74,12 @@ namespace CALBEREL.Atlas.VDir
         {
             Number = a_number;
             Exact = a_exact;
-            Owner = a_owner;
             Columns = a_columns;
             ReturnFields = a_returnFields;
         }
 
         public ATTCallNumber Number { get; }
         public bool Exact { get; }
-        public ATGuid Owner { get; }
         public string[] Columns { get; }
         public string[] ReturnFields { get; }
     }
@@ -190,11 +188,10 @@ namespace CALBEREL.Atlas.Query
 
     public class ATQuery
     {
-        public string BaseDN { get; private set; }
         public ATQueryElement Filter { get; set; }
         public string[] Attributes { get; set; }
         public string[] SearchModifiers { get; set; }
 
-        public void SetBaseDN2Root() => BaseDN = "";
+        public void SetBaseDN2Root() { }
     }
 }

@@ -117,7 +117,7 @@ namespace CALBEREL.Atlas.Journal
             get
             {
                 lock (m_entries)
-                    return m_entries.ToList();
+                    return m_entries.Select(x => x.Copy()).ToList();
             }
         }
 
@@ -134,7 +134,7 @@ namespace CALBEREL.Atlas.Journal
                 return m_selections.TryGetValue(Tuple.Create(a_owner, a_key.Item4), out var selection) ? selection : null;
         }
 
-        /// <summary>Adds the entry; an entry with the same guid is replaced in its place.</summary>
+        /// <summary>Adds a copy of the entry; an entry with the same guid is replaced in its place.</summary>
         public void Insert(EfJournalEntry a_entry)
         {
             lock (m_entries)
@@ -143,9 +143,9 @@ namespace CALBEREL.Atlas.Journal
                 a_entry.ResolvePartnerUser();
                 int index = m_entries.FindIndex(x => x.ObjectGuid == a_entry.ObjectGuid);
                 if (index < 0)
-                    m_entries.Add(a_entry);
+                    m_entries.Add(a_entry.Copy());
                 else
-                    m_entries[index] = a_entry;
+                    m_entries[index] = a_entry.Copy();
             }
         }
 
@@ -157,16 +157,16 @@ namespace CALBEREL.Atlas.Journal
                 if (index < 0)
                     throw new InvalidOperationException($"journal entry {a_entry.ObjectGuid} not found");
                 a_entry.DtModified = DateTime.UtcNow;
-                a_entry.ModifyCount++;
+                a_entry.ModifyCount = m_entries[index].ModifyCount + 1;
                 a_entry.ResolvePartnerUser();
-                m_entries[index] = a_entry;
+                m_entries[index] = a_entry.Copy();
             }
         }
 
         public EfJournalEntry Get(Guid a_guid)
         {
             lock (m_entries)
-                return m_entries.FirstOrDefault(x => x.ObjectGuid == a_guid);
+                return m_entries.FirstOrDefault(x => x.ObjectGuid == a_guid)?.Copy();
         }
     }
 
@@ -318,6 +318,8 @@ namespace CALBEREL.Atlas.EfDataModel
         public string EMail1 { get; set; }
         public string EMail2 { get; set; }
         public string EMail3 { get; set; }
+
+        internal EfJournalContact Copy() => (EfJournalContact)MemberwiseClone();
     }
 
     public class EfUserContact
@@ -334,7 +336,7 @@ namespace CALBEREL.Atlas.EfDataModel
 
     public class EfJournalEntry
     {
-        readonly List<EfJournalContact> m_contacts = new List<EfJournalContact>();
+        List<EfJournalContact> m_contacts = new List<EfJournalContact>();
 
         public EfJournalEntry(Guid a_guid, EfComTypeEnum a_comType)
         {
@@ -374,6 +376,16 @@ namespace CALBEREL.Atlas.EfDataModel
         public EfUserContact PartnerUserContact { get; private set; }
         public List<EfJournalEntry> ChildrenJournalEntries { get; set; }
         public EfJournalContact PartnerJournalContact => m_contacts.FirstOrDefault(x => x.ObjectGuid == FkPartnerJournalContact);
+
+        /// <summary>A copy as the database keeps it, with copies of its children, contacts and call serial.</summary>
+        internal EfJournalEntry Copy()
+        {
+            var copy = (EfJournalEntry)MemberwiseClone();
+            copy.m_contacts = m_contacts.Select(x => x.Copy()).ToList();
+            copy.CallSerial = CallSerial?.Clone();
+            copy.ChildrenJournalEntries = ChildrenJournalEntries?.Select(x => x.Copy()).ToList();
+            return copy;
+        }
 
         public void AddJournalContact(EfJournalContact a_contact)
         {

@@ -51,16 +51,13 @@ namespace CALBEREL.Atlas.Loader
         public ATModuleState State => StateInternal;
         public abstract bool IsAlive(int a_countdown);
 
-        /// <summary>The assemblies the module announced to the host.</summary>
-        public IReadOnlyList<Assembly> AssemblyInfos { get; private set; } = new Assembly[0];
-
         protected abstract ATModuleInitResult InitInternal();
         protected abstract void StartInternal();
         protected abstract void StopInternal();
         protected abstract object GetObjectInternal(string a_objectName);
         protected abstract ATModuleState StateInternal { get; }
 
-        protected void DistributeAssemblyInfos(Assembly[] a_assemblies) => AssemblyInfos = a_assemblies;
+        protected void DistributeAssemblyInfos(Assembly[] a_assemblies) { }
     }
 
     public static class ATLoaderServices

@@ -27,14 +27,7 @@ namespace CALBEREL.Atlas.Telephony
 
     public class ATTLicense
     {
-        public ATTLicense(string a_name, string a_function, string a_file, int a_line)
-        {
-            Name = a_name;
-            Function = a_function;
-        }
-
-        public string Name { get; }
-        public string Function { get; }
+        public ATTLicense(string a_name, string a_function, string a_file, int a_line) { }
     }
 
     public class ATTEventFilter
@@ -121,7 +114,6 @@ namespace CALBEREL.Atlas.Telephony
         enumCallStateFlags FlagsHistory { get; }
         DateTime TimeStarted { get; }
         DateTime TimeConnected { get; }
-        DateTime TimeFinished { get; }
         TimeSpan TimeSpanConnected { get; }
         enumTransferModes TransferModes { get; }
         ATTCallData CallData { get; }
@@ -173,7 +165,7 @@ namespace CALBEREL.Atlas.Telephony
         public static IATTConnection NewConnection(ATServerObjects a_objects, ATTLicense a_license, Hashtable a_config, IATLog a_log)
         {
             var server = a_objects.Get<ATTServer>() ?? throw new InvalidOperationException("no telephony server");
-            return new ATTConnection(server, a_license, a_config != null && "true".Equals(a_config["EnableSystemLine"] as string, StringComparison.OrdinalIgnoreCase));
+            return new ATTConnection(server, a_config != null && "true".Equals(a_config["EnableSystemLine"] as string, StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -194,7 +186,7 @@ namespace CALBEREL.Atlas.Telephony
     {
         public ATTService(ATServerObjects a_objects) { }
 
-        public CnoServiceClass GetCnoService(ATGuid a_guid) => new CnoServiceClass(a_guid);
+        public CnoServiceClass GetCnoService(ATGuid a_guid) => new CnoServiceClass();
 
         public void Dispose() { }
     }
@@ -366,14 +358,12 @@ namespace CALBEREL.Atlas.Telephony
         readonly ATTServer m_server;
         readonly bool m_systemLine;
 
-        internal ATTConnection(ATTServer a_server, ATTLicense a_license, bool a_systemLine)
+        internal ATTConnection(ATTServer a_server, bool a_systemLine)
         {
             m_server = a_server;
             m_systemLine = a_systemLine;
-            License = a_license;
         }
 
-        public ATTLicense License { get; }
         public bool IsConnected { get; private set; }
 
         public event ATTOnConnectEventHandler OnConnect;

@@ -258,15 +258,11 @@ namespace CALBEREL.Atlas.Telephony
 
         public static enumCallStates operator &(ATTCallHistory a_history, enumCallStates a_states) => a_history.States & a_states;
         public static enumCallStateFlags operator &(ATTCallHistory a_history, enumCallStateFlags a_flags) => a_history.Flags & a_flags;
-
-        public override string ToString() => $"{States} / {Flags}";
     }
 
     /// <summary>Location rules for numbers of a service; numbers of one service compare as equals.</summary>
     public class CnoServiceClass
     {
-        public CnoServiceClass(ATGuid a_guid) { Guid = a_guid; }
-        public ATGuid Guid { get; }
     }
 
     public static class ATTLocalize
@@ -321,7 +317,7 @@ namespace CALBEREL.Atlas.Telephony
 
         public static ATUri ToUri(ATTCallNumber a_number) => ToUri(a_number, false, false);
 
-        public static ATUri ToUri(ATTCallNumber a_number, bool a_includeEmpty, bool a_normalize) => new ATUri(ATUri.UriKind.TelUri, a_number?.m_digits ?? "");
+        public static ATUri ToUri(ATTCallNumber a_number, bool a_includeEmpty, bool a_normalize) => IsNullOrEmpty(a_number) && !a_includeEmpty ? ATUri.Empty : new ATUri(ATUri.UriKind.TelUri, a_number?.m_digits ?? "");
 
         public override bool Equals(object a_obj) => a_obj is ATTCallNumber other && other.m_digits == m_digits;
         public override int GetHashCode() => m_digits.GetHashCode();
@@ -401,8 +397,6 @@ namespace CALBEREL.Atlas.Telephony
             TimeStarted = a_timeStarted;
             TimeSpanConnected = a_timeSpanConnected;
             User = a_user;
-            JournalGuid = a_journalGuid;
-            Flags = a_flags;
             CallHistory = a_callHistory;
         }
 
@@ -410,8 +404,6 @@ namespace CALBEREL.Atlas.Telephony
         public DateTime TimeStarted { get; }
         public TimeSpan TimeSpanConnected { get; }
         public (ATGuid User, string Name)? User { get; }
-        public ATGuid JournalGuid { get; }
-        public enumCallStateFlags Flags { get; }
         public string CallHistory { get; }
 
         public override string ToString() => $"follow-up {CallHistory} {TimeStarted:HH:mm:ss} {(int)TimeSpanConnected.TotalSeconds}s" + (User.HasValue ? $" by {User.Value.Name}" : "");

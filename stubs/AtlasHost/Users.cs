@@ -58,7 +58,9 @@ namespace CALBEREL.Atlas.User
 
         public string UserGetDisplayName(ATGuid a_guid, ATUserIncludeFlag a_include, bool a_useCache)
         {
-            var user = UserGet(a_guid, a_include, a_useCache, ATUserIncludeFlag.None) ?? throw new KeyNotFoundException("unknown user " + a_guid);
+            var user = UserGet(a_guid, a_include, a_useCache, ATUserIncludeFlag.None);
+            if (user == null)
+                return "";
             return ATUserCltServices.BuildUserName(user.FirstName, user.LastName) is var name && name.Length > 0 ? name : user.ObjectName;
         }
 

@@ -81,5 +81,16 @@ namespace TelephonyJournal.Tests
                 Assert.All(MissedThenAnswered(host, "+49305010"), x => Assert.Empty(x.CallSerial.FollowUp));
             }
         }
+
+        [Fact]
+        public void AnsweredAnonymousCallFollowsUpNoMissedAnonymousQueueCall()
+        {
+            using (var host = Agents())
+            {
+                var missed = MissedThenAnswered(host, "");
+                Assert.Equal(2, missed.Length);
+                Assert.All(missed, x => Assert.Empty(x.CallSerial.FollowUp));
+            }
+        }
     }
 }
