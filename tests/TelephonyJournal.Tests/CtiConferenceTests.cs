@@ -20,11 +20,12 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
-        public void MasterAndLegsBecomeOneConferenceEntryWithAChildPerLeg()
+        public void MasterAndLegsBecomeOneConferenceEntryWithAChildPerLegAndLongLegsKeepTheirTimeOutside()
         {
             using (var host = new RunningHost())
             {
-                var parent = Conference(host).Single(x => x.ComType == EfComTypeEnum.CtiConference);
+                var entries = Conference(host);
+                var parent = entries.Single(x => x.ComType == EfComTypeEnum.CtiConference);
                 Assert.Equal(160, parent.ComState);
                 Assert.True(parent.SecondsConnected >= 4 && parent.SecondsConnected <= 5);
                 Assert.Equal(2, parent.ChildrenJournalEntries.Count);
@@ -32,18 +33,15 @@ namespace TelephonyJournal.Tests
                 var known = parent.ChildrenJournalEntries.Single(x => x.PartnerCallNumber.DisplayNumber == "+49303001");
                 Assert.Equal("Roth", known.PartnerJournalContact.DisplayName);
                 Assert.Equal(70, known.ResponceTimeInSeconds);
+                var leg = Assert.Single(entries, x => x.ComType != EfComTypeEnum.CtiConference);
+                Assert.Equal("+49303001", leg.PartnerCallNumber.DisplayNumber);
+                Assert.True(leg.SecondsConnected >= 4 && leg.SecondsConnected <= 5);
             }
         }
 
         [Fact]
-        public void LegsKeepOnlyTheirTimeOutsideAndShortOnesNoEntry()
+        public void WithoutCtiConferenceEveryCallIsAPlainEntryWithItsWholeTime()
         {
-            using (var host = new RunningHost())
-            {
-                var leg = Assert.Single(Conference(host), x => x.ComType != EfComTypeEnum.CtiConference);
-                Assert.Equal("+49303001", leg.PartnerCallNumber.DisplayNumber);
-                Assert.True(leg.SecondsConnected >= 4 && leg.SecondsConnected <= 5);
-            }
             using (var host = new RunningHost("config TelephonyJournal SetCtiConference=false"))
             {
                 var entries = Conference(host);

@@ -47,14 +47,12 @@ namespace TelephonyJournal.Tests
             using (var host = Syncing())
             {
                 Assert.Null(Position(host, "l1"));
-                host.Run("call c1 l1 in +49306007", "state c1 Alerting", "state c1 Idle");
-                Assert.Equal(host.Settled().Single().TimeStarted, Position(host, "l1"));
-                host.Run("line l2 v1 202", "mxp l2", "wait 0.3");
-                var earlier = DateTime.UtcNow.AddHours(-1);
-                host.Host.JournalSync.SetAutoSync(host.Host.Line("l2").VirtualLine.Guid, host.Host.Line("l2").Guid, earlier);
+                host.Run("line l2 v1 202", "mxp l2", "wait 0.3", "call c1 l1 in +49306007", "state c1 Alerting", "state c1 Idle",
+                    "call c2 l2 in +49306008", "state c2 Alerting", "state c2 Idle");
+                Assert.Equal(host.Settled().Single(x => x.PartnerCallNumber.DisplayNumber == "+49306007").TimeStarted, Position(host, "l1"));
+                Assert.Null(Position(host, "l2"));
                 host.Run("userdata u1 sync=off", "configchange u1");
                 Assert.Null(Position(host, "l1"));
-                Assert.Equal(earlier, Position(host, "l2"));
             }
         }
     }

@@ -14,7 +14,10 @@ namespace TelephonyJournal.Tests
     [Collection("module")]
     public class MissedCallTests
     {
-        /// <summary>Queues the entry as NewJRNEntryCall does once the licence check passes.</summary>
+        /// <summary>
+        /// Queues the entry on a worker of its own that waits 0 s, past the checks NewJRNEntryCall
+        /// makes before queuing (licence, partner number, direction, internal calls, state).
+        /// </summary>
         static void QueueBehindLicenceCheck(RunningHost a_host, string a_user, EfJournalEntry a_entry, string a_contact)
         {
             var templates = new MailTemplateLoader("MissedCallMailConfig");
@@ -122,20 +125,24 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
-        public void PlaceholdersFallBackToTheStoredNumbersAndUnknown()
+        public void PlaceholdersPreferTheCallsNumberAndFallBackToUnknown()
         {
             using (var host = new RunningHost())
             {
                 var entry = Entry(ATComStateEnum.GoneDead);
-                entry.PartnerComId = "tel:+49307006";
                 var placeholders = MissedCallMailCreator.CreatePlaceholderDict(host.Host.UserGuid("u1"), entry, null);
-                Assert.Equal("tel:+49307006", placeholders["{PartnerNumber}"]);
-                Assert.Equal(placeholders["{PartnerNumber}"], placeholders["[XPCALL_Callno]"]);
+                Assert.Equal("[Unknown]", placeholders["{PartnerNumber}"]);
                 Assert.Equal("[Unknown]", placeholders["{PartnerName}"]);
                 Assert.Equal("[Unknown]", placeholders["{CalledNumber}"]);
                 Assert.Equal("Anna Berg", placeholders["{UserName}"]);
                 Assert.Equal(string.Empty, placeholders["[XPDB_Company]"]);
                 Assert.False(placeholders.ContainsKey("{RedirectionName}"));
+                entry.PartnerComId = "tel:+49307006";
+                entry.CallSerial = new ATTCallSerial(enumCallNumberFormat.IncludeNatPrefix);
+                entry.CallSerial.SetCallParty(new ATTCallNumber("+49307007"), enumCallNumbers.Partner);
+                placeholders = MissedCallMailCreator.CreatePlaceholderDict(host.Host.UserGuid("u1"), entry, null);
+                Assert.Equal("+49307007", placeholders["{PartnerNumber}"]);
+                Assert.Equal("+49307007", placeholders["[XPCALL_Callno]"]);
                 entry.PartnerContactDbSource = 7;
                 Assert.Throws<ArgumentOutOfRangeException>(() => MissedCallMailCreator.CreatePlaceholderDict(host.Host.UserGuid("u1"), entry, null));
             }

@@ -106,6 +106,18 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
+        public void LineClosedByTheServerIsOpenedAgainAndAClientThatUnregisteredIsNotTold()
+        {
+            using (var host = new RunningHost())
+            {
+                host.Run("line-close l1", "wait 0.5", "unclient cl1", "call c1 l1 in +49301013", "state c1 Alerting", "state c1 Idle");
+                Assert.Single(host.Settled());
+                RunningHost.Until(() => host.Host.Notifications.Count > 0, 1);
+                Assert.Empty(host.Host.Notifications);
+            }
+        }
+
+        [Fact]
         public void SearchedEntryIsWrittenOnceAfterTheLastDirectoryResult()
         {
             using (var host = new RunningHost())

@@ -65,7 +65,7 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
-        public void PopupAnswersActOnlyForTheShownPopupAndButtonOne()
+        public void PopupClosesWhenTheCallStopsRingingAndOnlyItsButtonOneActs()
         {
             using (var host = Popups("ToUser"))
             {
@@ -73,8 +73,10 @@ namespace TelephonyJournal.Tests
                 Assert.Equal(enumCallStates.Alerting, host.Host.Call("c1").State);
                 host.Run("answer l1 1");
                 Assert.Equal(enumCallStates.Alerting, host.Host.Call("c1").State);
-                host.Run("state c1 Idle", "call c2 l1 in +49308006", "state c2 Alerting", "state c2 Idle", "answer l1 1");
-                Assert.Equal(enumCallStates.Idle, host.Host.Call("c2").State);
+                host.Run("state c1 Idle", "call c2 l1 in +49308006", "state c2 Alerting", "state c2 Idle");
+                Assert.StartsWith("CallerPopup " + enumFeatureStates.eFeatureStateDeactivate, host.Host.Line("l1").FeatureLog.Last());
+                host.Run("call c3 l1 in +49308006", "state c3 Alerting", "answer l1 1");
+                Assert.Equal(enumCallStates.Connected, host.Host.Call("c3").State);
             }
         }
 
