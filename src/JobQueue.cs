@@ -361,8 +361,6 @@ namespace CALBEREL.Atlas.TelephonyJournal
 							}
 						}
 					}
-
-					m_bShutDownPending = false;
 				}
 				catch (Exception ex)
 				{
@@ -376,7 +374,6 @@ namespace CALBEREL.Atlas.TelephonyJournal
 					}
 
 					m_jobThread = null;
-					m_bShutDownPending = false;
 					lock (m_jobClearStateInfo)
 					{
 						m_jobClearStateInfo = new Job(JobID.ClearStateInfo);
@@ -389,6 +386,9 @@ namespace CALBEREL.Atlas.TelephonyJournal
 						m_root.SetState(CALBEREL.Atlas.Loader.ATModuleState.ERROR);
 					}
 					m_root = null;
+					// Cleared last: an Init that came earlier would have its queue, worker and root
+					// cleared above.
+					m_bShutDownPending = false;
 
 					Log.Module.WriteLine("CALBEREL.Atlas.TelephonyJournal.JobQueue.ShutdownThreadProc", "shutdown finished");
 				}

@@ -155,15 +155,14 @@ namespace TelephonyJournal.Example
         }
 
         /// <summary>
-        /// The job queue shuts down on a thread of its own: it takes jobs again once its worker has
-        /// ended, and clears itself a moment later. A module started before that loses its jobs.
+        /// The job queue shuts down on a thread of its own and takes jobs again once it has cleared
+        /// itself; until then a new start is ignored.
         /// </summary>
         public static void WaitForJobQueueShutdown()
         {
             var until = DateTime.UtcNow.AddSeconds(10);
             while (!JobQueue.OneInstance.AddJob(new Job(JobID.ClearStateInfo)) && DateTime.UtcNow < until)
                 Thread.Sleep(50);
-            Thread.Sleep(200);
         }
 
         ATModuleState WaitForState(ATModuleState a_state, double a_seconds)
