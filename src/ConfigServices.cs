@@ -364,6 +364,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 SetCtiConference = true;
                 NumberFormat = enumCallNumberFormat.NumberFormatTelchp | enumCallNumberFormat.NumberFormatLongLD;
                 CallCenterJournalControlAnsweredCallForAllAgents = null;
+                _callCenterJournalControlAnsweredCallForAllAgentsMatch = null;
 
                 // A zero span here means no cache time limit, going by the field comments.
                 m_spanCacheClearCycleTime = new TimeSpan(0, 3, 0);
@@ -399,6 +400,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     XmlTextReader cfg = FindConfigNode(null);
                     if (cfg != null)
                     {
+                        m_bOpenAllLines = GetConfigBool(cfg, "OpenAllLines", m_bOpenAllLines);
                         m_bJournalDynamicLines = GetConfigBool(cfg, "JournalDynamicLines", m_bJournalDynamicLines);
                         m_bUpdateRedirectionCalls = GetConfigBool(cfg, "UpdateRedirectionCalls", m_bUpdateRedirectionCalls);
                         m_bCreateRedirectionCalls = GetConfigBool(cfg, "CreateRedirectionCalls", m_bCreateRedirectionCalls);

@@ -56,7 +56,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             // heartbeat is expected yet.
             int prevIsAlive = Interlocked.Exchange(ref m_lastIsAlive, m_lastKeepAlive);
 
-            return prevIsAlive != m_lastKeepAlive || State == ATModuleState.ModuleStartPending;
+            return prevIsAlive != m_lastKeepAlive || State == ATModuleState.ModuleStarting;
         }
 
         public override string ModuleId => nameof(TelephonyJournal);

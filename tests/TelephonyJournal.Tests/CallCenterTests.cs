@@ -1,6 +1,8 @@
 using System.Linq;
+using System.Xml.Linq;
 using CALBEREL.Atlas.EfDataModel;
 using CALBEREL.Atlas.Journal;
+using CALBEREL.Atlas.Loader;
 using Xunit;
 
 namespace TelephonyJournal.Tests
@@ -50,6 +52,13 @@ namespace TelephonyJournal.Tests
                 Assert.Equal(new[] { "u1 Cms_CallCenterMissed", "u2 Cms_CallCenterMissed" }, States(host, "+49305006"));
                 Assert.Equal(new[] { "u1 Cms_CallCenterMissed" }, States(host, "202"));
                 Assert.Empty(States(host, "+49305007"));
+                // Init rereads the pattern: Support no longer matches.
+                var config = XDocument.Load(ATLoaderServices.ConfigFilePath);
+                config.Root.Element("TelephonyJournal").SetAttributeValue("CallCenterJournalControlAnsweredCallForAllAgents", "^Sal");
+                config.Save(ATLoaderServices.ConfigFilePath);
+                host.Host.Module.Init();
+                host.Run("queuecall q8 queue=Support number=510 caller=+49305011 agents=u1,u2 connected=u1 control=AgentConnectedLooping");
+                Assert.Equal(new[] { "u1 Cms_CallCenterSuccess" }, States(host, "+49305011"));
             }
         }
 

@@ -60,6 +60,16 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
+        public void IsAliveWithoutAHeartbeatOnlyWhileStarting()
+        {
+            var module = new TelephonyJournalModuleInfo();
+            module.SetState(ATModuleState.ModuleStarting);
+            Assert.True(module.IsAlive(3));
+            module.SetState(ATModuleState.ModuleRunning);
+            Assert.False(module.IsAlive(3));
+        }
+
+        [Fact]
         public void FailedStartStopsWithTheErrorAndRetriesLater()
         {
             var job = new Job_Start();

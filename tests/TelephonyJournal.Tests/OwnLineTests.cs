@@ -118,6 +118,17 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
+        public void WithoutOpenAllLinesADynamicLineIsNotOpened()
+        {
+            using (var host = new RunningHost("config TelephonyJournal OpenAllLines=false JournalDynamicLines=false"))
+            {
+                host.Run("vline v2 u1 DynamicLine", "wait 0.5", "line l2 v2 209", "wait 0.5");
+                Assert.True(host.Host.Line("l1").IsOpen);
+                Assert.False(host.Host.Line("l2").IsOpen);
+            }
+        }
+
+        [Fact]
         public void SearchedEntryIsWrittenOnceAfterTheLastDirectoryResult()
         {
             using (var host = new RunningHost())
