@@ -73,9 +73,9 @@ namespace CALBEREL.Atlas.TelephonyJournal
         if (a_line == null || (!a_bForce && ConfigServices.OpenAllLines))
           return;
 
-        // OnLineChange, attached in OpenCTILine, is not detached here.
         a_line.OnCallNew -= EvtOnCallNew;
         a_line.OnLineClose -= EvtOnLineClose;
+        a_line.OnLineChange -= EvtOnLineChange;
 
         if (a_line.IsOpen)
           a_line.Close(null);

@@ -35,7 +35,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
         {
 #pragma warning disable 1701, 1702
 
-            Log.Module.WriteLine("CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnLineClose", "line closed, name={0}", a_line.VirtualLine.Name);
+            Log.Module.WriteLine("CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnLineClose", "line closed, name={0}", a_line.VirtualLine?.Name);
 
             // The line is closed first and reopened only if its virtual line is still set up and
             // still holds it. A line removed in the meantime stays closed.

@@ -83,7 +83,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     // This applies only to unanswered incoming calls with a non-empty redirection
                     // number. A call that was answered is always kept.
                     if ((snapshot.Flags & enumCallStateFlags.Incoming) != 0 && (snapshot.StateHistory & enumCallStates.Connected) == 0 &&
-                        snapshot.RedirectionParty != null && !snapshot.RedirectionParty.Number.IsEmpty)
+                        snapshot.RedirectionParty != null && !ATTCallNumber.IsNullOrEmpty(snapshot.RedirectionParty.Number))
                     {
                         // FilterRedirectionAnyDevice filters every such redirection.
                         // FilterRedirectionForwardAnyDevice filters only those whose reason
@@ -332,7 +332,11 @@ namespace CALBEREL.Atlas.TelephonyJournal
                                             }
                                             if (foundTimeStarted.HasValue)
                                             {
+                                                // The struct is a copy, so it is stored back in
+                                                // its place in the list.
+                                                int foundIndex = callTag.CtiConferenceCalls.IndexOf(foundMasterCall);
                                                 foundMasterCall.TimeSpan = DateTime.UtcNow - foundTimeStarted.Value;
+                                                callTag.CtiConferenceCalls[foundIndex] = foundMasterCall;
                                                 if (wantLogDebug) debugCtiConfText += "Mastercall TimeSpan (Wechsel Child): " + foundMasterCall.TimeSpan + " ";
                                             }
                                         }
@@ -406,7 +410,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             }
             catch (Exception exc)
             {
-                Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnCallChange", "[{0}] Exception with line {1}: {2}", System.Threading.Thread.CurrentThread.ManagedThreadId, a_call.Line.Address, exc);
+                Log.Module.LOG_ERROR(ATLogEventType.Module, "CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnCallChange", "[{0}] Exception with line {1}: {2}", System.Threading.Thread.CurrentThread.ManagedThreadId, a_call.Line.Address, exc);
             }
         }
 

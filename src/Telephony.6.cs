@@ -68,10 +68,11 @@ namespace CALBEREL.Atlas.TelephonyJournal
                      
                         if (entry.SecondsConnected.GetValueOrDefault(0) == 0)
                         { // No valid call duration and we should not update call seconds in this case?
-                            // An entry is taken only when it has no connected seconds, and either
-                            // this call has a usable duration or the entry has no reason flags
-                            // yet. Entries that already show a duration are never touched.
-                            if (duration_present || (entry.CallSerial.Flags & enumCallStateFlags.ReasonMask) == 0)
+                            // An entry is taken only when it has a call serial and no connected
+                            // seconds, and either this call has a usable duration or the entry has
+                            // no reason flags yet. Entries that already show a duration are never
+                            // touched.
+                            if (entry.CallSerial != null && (duration_present || (entry.CallSerial.Flags & enumCallStateFlags.ReasonMask) == 0))
                             {
                                 // found a journal entry without any group information.
                                 if (snapshot == null)

@@ -236,9 +236,18 @@ namespace CALBEREL.Atlas.TelephonyJournal
 			}
 			finally
 			{
-				// No query started, because none was needed, all failed, or an exception was
-				// thrown. The entry is written here and every key this call registered is removed
-				// so no stale bookkeeping stays behind.
+				// A query that failed to start after the started ones had all returned leaves no
+				// result to write the entry, so it is written below once no key of it is left.
+				if (hadToWait)
+				{
+					lock (m_lockSearch)
+					{
+						hadToWait = m_pendingSingleSearch.Values.Contains(queryMyself) || !m_pendingCompleteSearch.ContainsKey(queryMyself);
+					}
+				}
+				// No query is outstanding, because none was needed, all failed, all returned before
+				// a later one failed, or an exception was thrown. The entry is written here and
+				// every key this call registered is removed so no stale bookkeeping stays behind.
 				if (!hadToWait)
 				{
 					WriteJournalEntry(a_info, JournalEntryWriteMode.SearchFinished);
@@ -247,6 +256,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 					if (vdQueryRedirecting != null && queryRedirecting != ATGuid.Empty) m_pendingSingleSearch.TryRemove(queryRedirecting, out queryKeySearchDone);
 					if (vdQueryRedirection != null && queryRedirection != ATGuid.Empty) m_pendingSingleSearch.TryRemove(queryRedirection, out queryKeySearchDone);
 					if (vdQueryLine != null && queryLine != ATGuid.Empty) m_pendingSingleSearch.TryRemove(queryLine, out queryKeySearchDone);
+					if (queryCallNumbers != null) foreach (var tup in queryCallNumbers) m_pendingSingleSearch.TryRemove(tup.Item1, out queryKeySearchDone);
 				}
 			}
 		}
@@ -269,7 +279,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 			string name;
 			string givenName = a_result["givenName"].GetFirstStringValue();
 			string sn = a_result["sn"].GetFirstStringValue();
-			if (sn != null && givenName.Length > 0 && sn.Length > 0)
+			if (!string.IsNullOrEmpty(givenName) && !string.IsNullOrEmpty(sn))
 			{
 				name = string.Format("{1}, {0}", givenName, sn);
 			}
@@ -285,7 +295,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 				}
 			}
 
-			return name.Trim();
+			return name?.Trim();
 		}
 
 		/// <summary>
@@ -476,8 +486,9 @@ namespace CALBEREL.Atlas.TelephonyJournal
 						}
 					}
 				}
-				catch
+				catch (Exception ex)
 				{
+					Log.Module.LOG_ERROR("CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnConfigChange", ex);
 				}
 			}
 		}
@@ -568,8 +579,9 @@ namespace CALBEREL.Atlas.TelephonyJournal
 				// sync for that line.
 				UpdateJournalSync(mxp, null);
 			}
-			catch
+			catch (Exception ex)
 			{
+				Log.Module.LOG_ERROR("CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnJournalSync", ex);
 			}
 		}
 

@@ -42,12 +42,11 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
   readonly ATTCallNumberFilter m_numberFilter;
   ATServerState m_serverState;
   /// <summary>
-  /// Boxed bool used both as the flag and as the lock object. Assigning a new boxed value inside
-  /// lock(m_isShuttingDown) swaps the monitor object, so a thread that arrives after the assignment
-  /// locks a different object than a thread still inside. Starts as true, so IsShuttingDown reports
-  /// true until Init runs.
+  /// Boxed bool, read and written under m_lockShuttingDown. Starts as true, so IsShuttingDown
+  /// reports true until Init runs.
   /// </summary>
   object m_isShuttingDown = true;
+  readonly object m_lockShuttingDown = new object();
   ATContractWrapper<IConversationManagerContract> m_conversationManager;
   /// <summary>
   /// Concurrent map shared between event threads, so adding and removing conference lines needs no
@@ -103,7 +102,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
     // Only ATSS_DEINIT sets the shutdown flag. Other states just update m_serverState, and the
     // flag is cleared again only in Init.
     if (serverState == ATServerState.ATSS_DEINIT) {
-      lock (m_isShuttingDown) {
+      lock (m_lockShuttingDown) {
         m_isShuttingDown = true;
       }
     }
@@ -177,12 +176,13 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
         if (a_call.TimeConnected != DateTime.MinValue) {
           efjournalEntry.DtConnected = a_call.TimeConnected;
         }
-        // Duration() makes the difference non-negative. If TimeConnected is DateTime.MinValue
-        // (never connected), the result is the full span from TimeStarted back to MinValue, not
-        // zero.
-        efjournalEntry
-            .ResponceTimeInSeconds = (int)(a_call.TimeConnected - a_call.TimeStarted).Duration()
-                                         .TotalSeconds;
+        // Duration() makes the difference non-negative. A call never connected has no response
+        // time: its span back to DateTime.MinValue would overflow the int.
+        if (a_call.TimeConnected != DateTime.MinValue) {
+          efjournalEntry
+              .ResponceTimeInSeconds = (int)(a_call.TimeConnected - a_call.TimeStarted).Duration()
+                                           .TotalSeconds;
+        }
         // The master's connected span comes from the CTI conference time tracked on the call tag,
         // not from the snapshot.
         efjournalEntry.CallSerial.TimeSpanConnected = tag.CtiConferenceTimeSpan;
@@ -211,14 +211,16 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
               efjournalEntry2.DtConnected = cts.Call.TimeConnected;
             }
             // Whole seconds, as for the parent: 75 s gives 75.
-            efjournalEntry2
-                .ResponceTimeInSeconds = (int)(cts.Call.TimeConnected - cts.Call.TimeStarted)
-                                             .Duration()
-                                             .TotalSeconds;
+            if (cts.Call.TimeConnected != DateTime.MinValue) {
+              efjournalEntry2
+                  .ResponceTimeInSeconds = (int)(cts.Call.TimeConnected - cts.Call.TimeStarted)
+                                               .Duration()
+                                               .TotalSeconds;
+            }
             CallTag tag2 = CallTag.Lookup(cts.Call);
             efjournalEntry2
                 .SetSecondsConnected(tag2.CtiConferenceTimeSpan,
-                                     0 != (attcallSerial.StateHistory &
+                                     attcallSerial != null && 0 != (attcallSerial.StateHistory &
                                            (enumCallStates.CS_CONFERENCED |
                                             enumCallStates.CS_TRANSFERRED)));
             efjournalEntry2.IsNew = false;
@@ -390,7 +392,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
   }
   public bool IsShuttingDown {
     get {
-      lock (m_isShuttingDown) {
+      lock (m_lockShuttingDown) {
         return (bool)m_isShuttingDown;
       }
     }
@@ -402,7 +404,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
   /// </summary>
   public void
   Init(TelephonyJournalModuleInfo a_root) {
-    lock (m_isShuttingDown) {
+    lock (m_lockShuttingDown) {
       m_isShuttingDown = false;
     }
     Hashtable config = new Hashtable();

@@ -65,7 +65,7 @@ namespace TelephonyJournal.Tests
         }
 
         [Fact]
-        public void PopupClosesWhenTheCallStopsRingingAndOnlyItsButtonOneActs()
+        public void PopupClosesWhenTheCallStopsRingingAndOnlyItsButtonOneOnAnOpenLineActs()
         {
             using (var host = Popups("ToUser"))
             {
@@ -77,6 +77,8 @@ namespace TelephonyJournal.Tests
                 Assert.StartsWith("CallerPopup " + enumFeatureStates.eFeatureStateDeactivate, host.Host.Line("l1").FeatureLog.Last());
                 host.Run("call c3 l1 in +49308006", "state c3 Alerting", "answer l1 1");
                 Assert.Equal(enumCallStates.Connected, host.Host.Call("c3").State);
+                host.Run("state c3 Idle", "call c4 l1 in +49308006", "state c4 Alerting", "line-remove l1", "answer l1 1");
+                Assert.Equal(enumCallStates.Alerting, host.Host.Call("c4").State);
             }
         }
 
