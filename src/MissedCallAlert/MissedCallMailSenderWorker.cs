@@ -56,19 +56,21 @@ internal class MissedCallMailSenderWorker
     /// </summary>
     internal void StartWorker()
     {
-        // Settings are reloaded on every start. If sending is disabled, no thread is created and
-        // queued items are never processed.
+        // Settings are reloaded on every start. If sending is disabled, a running worker is
+        // stopped, no thread is created and queued items are never processed.
         MissedCallConfiguration.LoadSettingsAndWriteLog();
 
         if (!MissedCallConfiguration.IsMissedCallMailSenderEnabled)
         {
             // Ist nicht konfiguriert...
+            StopWorker();
             return;
         }
 
         // A running worker is stopped before a new one starts, so at most one thread drains the
-        // queue.
+        // queue. A stop signal the old worker did not take must not cut the new one's wait short.
         StopWorker();
+        this.m_waitUntilOldEnough.Reset();
 
         this.m_isStarted = true;
         lock (this.m_lock_sendMailQueue)
@@ -106,8 +108,9 @@ internal class MissedCallMailSenderWorker
 
                 // If Join timed out and the thread is still waiting or running, it is aborted.
                 // SendMailAsyncDoWork catches the abort and calls ResetAbort so it can log its
-                // exit.
-                if(worker.ThreadState == ThreadState.WaitSleepJoin || worker.ThreadState == ThreadState.Running)
+                // exit. The Background flag is masked out, as the worker always carries it.
+                ThreadState state = worker.ThreadState & ~ThreadState.Background;
+                if(state == ThreadState.WaitSleepJoin || state == ThreadState.Running)
                 {
                     worker.Abort();
                 }
