@@ -401,16 +401,19 @@ namespace CALBEREL.Atlas.TelephonyJournal
                         HandleWriteJournalEntry(a_call, a_nNewState, a_nNewFlags);
                     }
                 }
-                // Unsubscribes once the call is idle, so an idle call gets no further events from
-                // this handler.
-                if (a_call.State == enumCallStates.Idle)
-                {
-                    a_call.OnCallChange -= EvtOnCallChange;
-                }
             }
             catch (Exception exc)
             {
                 Log.Module.LOG_ERROR(ATLogEventType.Module, "CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnCallChange", "[{0}] Exception with line {1}: {2}", System.Threading.Thread.CurrentThread.ManagedThreadId, a_call.Line.Address, exc);
+            }
+            finally
+            {
+                // Unsubscribes once the call is idle, even after a failure above, so an idle call
+                // gets no further events from this handler.
+                if (a_call.State == enumCallStates.Idle)
+                {
+                    a_call.OnCallChange -= EvtOnCallChange;
+                }
             }
         }
 
