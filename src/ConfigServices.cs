@@ -519,7 +519,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             return null;
         }
 
-        static private bool FindNextChildNode(XmlTextReader a_config, int a_depht, string a_name)
+        static private bool FindNextChildNode(XmlTextReader a_config, int a_depth, string a_name)
         {
             if (a_config == null)
             {
@@ -529,10 +529,10 @@ namespace CALBEREL.Atlas.TelephonyJournal
             {
                 a_name = a_name.ToLower();
                 // Reading stops once the reader leaves the given depth, so only siblings at
-                // a_depht are found. Each call moves the reader forward for good.
-                while (a_config.Read() && a_config.Depth >= a_depht)
+                // a_depth are found. Each call moves the reader forward for good.
+                while (a_config.Read() && a_config.Depth >= a_depth)
                 {
-                    if (a_config.NodeType == XmlNodeType.Element && a_config.Depth == a_depht && a_config.Name.ToLower() == a_name)
+                    if (a_config.NodeType == XmlNodeType.Element && a_config.Depth == a_depth && a_config.Name.ToLower() == a_name)
                     {
                         return true;
                     }

@@ -142,8 +142,8 @@ namespace CALBEREL.Atlas.TelephonyJournal
 					// are skipped, so e.g. due ticks 5 and 9 with a new 7 give 5, 7, 9.
 					for (int idx = 0; idx < m_jobs.Count; idx++)
 					{
-						Job job2 = (Job)m_jobs[idx];
-						if (job2.TicksExecute != 0 && job2.TicksExecute > a_job.TicksExecute)
+						Job queuedJob = (Job)m_jobs[idx];
+						if (queuedJob.TicksExecute != 0 && queuedJob.TicksExecute > a_job.TicksExecute)
 						{
 							a_idxInsert = idx;
 							break;
@@ -231,8 +231,8 @@ namespace CALBEREL.Atlas.TelephonyJournal
 						m_root.KeepAlive();
 
 						// check jobqueue
-						bool hasJobsWithoutDelay = false;
-						long utcTicksNow = CALBEREL.Atlas.Telephony.ATTCltRoot.TickCount;
+						bool blockingMode = false;
+						long ticksNow = CALBEREL.Atlas.Telephony.ATTCltRoot.TickCount;
 						Job theNextJob = null;
 						millisecondsWait = 0;
 						lock (m_jobs)
@@ -241,7 +241,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 							{
 								// Takes the first ready job in list order; delayed jobs not yet
 								// due also shorten the next wait.
-								if (job.IsJobReady(utcTicksNow, ref hasJobsWithoutDelay, ref millisecondsWait))
+								if (job.IsJobReady(ticksNow, ref blockingMode, ref millisecondsWait))
 								{
 									theNextJob = job;
 									break;

@@ -47,8 +47,8 @@ namespace CALBEREL.Atlas.TelephonyJournal
 			m_root.InitJournal();
 			m_root.InitTelephony();
 
-			Job jobLogin = new Job_SetState(ATModuleState.RUNNING, "");
-			a_insertJobs.Add(jobLogin);
+			Job jobRunning = new Job_SetState(ATModuleState.RUNNING, "");
+			a_insertJobs.Add(jobRunning);
 		}
 		//----------------------------------------------------
 		public override void HandleError(ArrayList a_insertJobs, Exception ex)

@@ -107,13 +107,13 @@ namespace CALBEREL.Atlas.TelephonyJournal
             // get a child entry.
             var members = new HashSet<ATTConferenceMember>(a_member.Room.Members);
             tag.DeletedMembers.ForEach(m => members.Add(m));
-            var tasks = Services.ConferenceService.TryGetConferenceAsync(a_member.Room.DBGuid, false, fillDnReference: true);
+            var conferenceTask = Services.ConferenceService.TryGetConferenceAsync(a_member.Room.DBGuid, false, fillDnReference: true);
             List<ATTSetupConferenceMember> dbMembers = null;
             // Waits at most AsyncTimeout for the conference database. On timeout or a null result,
             // dbMembers stays null, and every dbMember lookup below yields null, so the
             // database-based enrichment is skipped rather than blocking the entry.
-            if (tasks.Wait(AsyncTimeout))
-                dbMembers = tasks.Result?.Item2;
+            if (conferenceTask.Wait(AsyncTimeout))
+                dbMembers = conferenceTask.Result?.Item2;
             foreach (var conferenceMember in members)
             {
                 // preventing that it generates journal entry for the same person
@@ -168,9 +168,9 @@ namespace CALBEREL.Atlas.TelephonyJournal
                         List<VDRecord> lstRecords = QueryVDir(conferenceMember.DnReference);
                         result = Journal.SetVDirResult.SetJournalEntryByVDirResult(lstRecords, j);
                     }
-                    string xpData = dbMember?.DisplayName;
-                    if (string.IsNullOrWhiteSpace(xpData))
-                        xpData = null;
+                    string dbDisplayName = dbMember?.DisplayName;
+                    if (string.IsNullOrWhiteSpace(dbDisplayName))
+                        dbDisplayName = null;
 
                     // UserId can be set while the user is not a normal user. That case lands here
                     // and still uses the account data.
@@ -192,7 +192,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                                 contact.Name = partnerSerial.LastName;
                                 // The conference database display name wins over names built from
                                 // the account, as long as it is not blank.
-                                contact.DisplayName = xpData ?? Journal.SetVDirResult.GetDisplayName(partnerSerial.FirstName,
+                                contact.DisplayName = dbDisplayName ?? Journal.SetVDirResult.GetDisplayName(partnerSerial.FirstName,
                                                                                                       partnerSerial.LastName,
                                                                                                       partnerSerial.ObjectName);
                                 contact.FkUserProxyGuid = j.FkUserProxyGuid;
@@ -219,7 +219,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                         // This occures if participant calls own PBX number / pilotnumber which is not assigned to an existing user
                         var contact = new EfJournalContact(Guid.NewGuid());
                         result = Tuple.Create(true, contact);
-                        contact.DisplayName = xpData ?? conferenceMember.Name;
+                        contact.DisplayName = dbDisplayName ?? conferenceMember.Name;
                         contact.FkUserProxyGuid = j.FkUserProxyGuid;
                         if (conferenceMember.UserXmpp.IsUriValidAndNotEmpty(ATUri.UriKind.XmppUri))
                             contact.XmppAddress = conferenceMember.UserXmpp.Value;
@@ -746,7 +746,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             if (e.Data != null && m_systemConferenceLine == e.Data)
             {
                 //remove conference monitoring system line 
-                ResetConferencMonitoring();
+                ResetConferenceMonitoring();
             }
 
             // if virtual line is already initialized and up, close open line
@@ -760,7 +760,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             if (a_virtualLine != null && m_systemLine == a_virtualLine)
             {
                 //remove conference monitoring system line 
-                ResetConferencMonitoring();
+                ResetConferenceMonitoring();
             }
 
             // de-initialize

@@ -547,16 +547,16 @@ namespace CALBEREL.Atlas.TelephonyJournal
 					{
 						if (firstCall)
 						{
-							var chklast = m_root.JournalAdapter.GetLastCall(vline.Parent.Guid, mxp.Address);
-							if (chklast != null)
+							var lastEntry = m_root.JournalAdapter.GetLastCall(vline.Parent.Guid, mxp.Address);
+							if (lastEntry != null)
 							{
-								var diff = chklast.TimeStarted - call.TimeStarted;
+								var diff = lastEntry.TimeStarted - call.TimeStarted;
 								// A call is skipped as already imported when it started within
 								// JournalSyncGap of the last journaled call and has the same
 								// partner number. Because continue leaves firstCall set, each
 								// following call is checked against that same last call until one
 								// is imported.
-								if (diff.Duration() < ConfigServices.JournalSyncGap && chklast.CallSerial.PartnerParty.Number == call.PartnerParty.Number)
+								if (diff.Duration() < ConfigServices.JournalSyncGap && lastEntry.CallSerial.PartnerParty.Number == call.PartnerParty.Number)
 								{
 									continue;
 								}

@@ -284,8 +284,8 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 // NOTE:it is luckily unlikely that a number is part of more than one columns
                 for (int i = 0; i < m_cnoColumns.Length; i++)
                 {
-                    var atsc = a_result[m_cnoColumns[i]].GetFirstStringValue();
-                    if (a_cno.Compare(atsc, false, null))
+                    var columnValue = a_result[m_cnoColumns[i]].GetFirstStringValue();
+                    if (a_cno.Compare(columnValue, false, null))
                         return m_cnoTypes[i];
                 }
             }

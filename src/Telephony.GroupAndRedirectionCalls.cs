@@ -46,10 +46,10 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 // The window is TimeStarted plus each offset, so a negative
                 // FindGroupCallsTimeBefore reaches back before the call. For example, -5 s and +5
                 // s give a 10 s window.
-                var enties = m_root.JournalAdapter.GetGroupCalls(a_call.CallID, a_call.TimeStarted.Add(ConfigServices.FindGroupCallsTimeBefore), a_call.TimeStarted.Add(ConfigServices.FindGroupCallsTimeAfter), m_missedGroupCalls);
-                Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.TelephonyJournal.Telephony.FindGroupCalls", "Found {0} entries for CallID: {1}", enties.Count, a_call.CallID);
+                var entries = m_root.JournalAdapter.GetGroupCalls(a_call.CallID, a_call.TimeStarted.Add(ConfigServices.FindGroupCallsTimeBefore), a_call.TimeStarted.Add(ConfigServices.FindGroupCallsTimeAfter), m_missedGroupCalls);
+                Log.Module.LOG_DEBUGHIGH("CALBEREL.Atlas.TelephonyJournal.Telephony.FindGroupCalls", "Found {0} entries for CallID: {1}", entries.Count, a_call.CallID);
                 ATTCallSerial snapshot = null;
-                foreach (var entry in enties)
+                foreach (var entry in entries)
                 {
                     // Entries already linked to this call by Guid are skipped. A null CallSerial
                     // also counts as not linked.

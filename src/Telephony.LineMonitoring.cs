@@ -92,7 +92,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 
     #region Conference-Line
     //-------------------------------------------------------------------------
-    private void ResetConferencMonitoring()
+    private void ResetConferenceMonitoring()
     {
       // Fields are copied and cleared first, so Find* calls made while the old lines are being
       // closed start a fresh lookup instead of reusing them.
@@ -191,7 +191,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
     }
 
     //-------------------------------------------------------------------------
-    private bool OpenConfernceLine(ATTConferenceLine a_line)
+    private bool OpenConferenceLine(ATTConferenceLine a_line)
     {
       if (a_line == null)
         throw new ArgumentNullException("a_line");
@@ -294,7 +294,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
           ATGuid v;
           m_openConferenceLines.TryRemove(a_line.VirtualLine.Parent/*of the xp-user*/, out v);
           // Handlers are detached only when the last user entry is gone, mirroring the attach in
-          // OpenConfernceLine. If the system line is not found, the entry is still removed but the
+          // OpenConferenceLine. If the system line is not found, the entry is still removed but the
           // handlers stay attached.
           if (oCL != null && m_openConferenceLines.Count == 0)
           {

@@ -501,22 +501,22 @@ namespace CALBEREL.Atlas.TelephonyJournal
 				}
 				// Entries are written as outgoing; the ComState set below tells success, other
 				// agent and missed apart.
-				var cls = new EfJournalEntry(a_agent.JournalGuid?.Guid ?? Guid.NewGuid(), EfComTypeEnum.Outgoing);
-				cls.IsCallCenterCall = true;
-				cls.CallSerial = call;
-				cls.SetValuesFromCallSerial(cls.CallSerial);
+				var entry = new EfJournalEntry(a_agent.JournalGuid?.Guid ?? Guid.NewGuid(), EfComTypeEnum.Outgoing);
+				entry.IsCallCenterCall = true;
+				entry.CallSerial = call;
+				entry.SetValuesFromCallSerial(entry.CallSerial);
 				if (comState.HasValue)
-					cls.ComState = (int)comState.Value;
-				var query = new QueryInfo(cls, user.ObjectGuid, call, true, true);
+					entry.ComState = (int)comState.Value;
+				var query = new QueryInfo(entry, user.ObjectGuid, call, true, true);
 				query.Filter = JRNCallEntriesFilter.Insert;
-				Log.Module.TRACE(() => $"AddCallCenterJournalEntry: [{Thread.CurrentThread.ManagedThreadId}] Requesting entry for call {a_evtArgs.CallID} / {call.TimeStarted} / {a_evtArgs.CallerNumber} from queue '{a_evtArgs.QueueName}' for agent '{userDisplayName}', entry.ComState: {(ATComStateEnum)cls.ComState}");
+				Log.Module.TRACE(() => $"AddCallCenterJournalEntry: [{Thread.CurrentThread.ManagedThreadId}] Requesting entry for call {a_evtArgs.CallID} / {call.TimeStarted} / {a_evtArgs.CallerNumber} from queue '{a_evtArgs.QueueName}' for agent '{userDisplayName}', entry.ComState: {(ATComStateEnum)entry.ComState}");
 				WriteJournalEntry(query, JournalEntryWriteMode.SearchPending);		// WriteJournalEntry can replace incoming (incoming -> success / missed)
 				// Number lookup starts only after the entry is written as search-pending, so the
 				// result has an entry to fill in.
 				StartSearchNumbers(query);
 				// Runs after the write so the new entry exists when earlier missed calls are
 				// linked to it.
-				UpdateRecentCalls(cls);
+				UpdateRecentCalls(entry);
 			}
 			catch (Exception e)
 			{

@@ -254,7 +254,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
         public ATGuid RedirectionSearchGuid { get; set; }
         public ATGuid RedirectingSearchGuid { get; set; }
         public ATGuid LineSearchGuid { get; set; }
-        public List<(ATGuid Owner, Guid EntryGuid)> ConferenceSearchGuids { get; set; }
+        public List<(ATGuid QueryGuid, Guid EntryGuid)> ConferenceSearchGuids { get; set; }
 
         public bool Found { get; set; }
 

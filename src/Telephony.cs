@@ -188,50 +188,50 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
         efjournalEntry.CallSerial.TimeSpanConnected = tag.CtiConferenceTimeSpan;
         efjournalEntry.SetSecondsConnected(tag.CtiConferenceTimeSpan, true);
         if (tag.CtiConferenceCalls != null) {
-          foreach (CallTag.CtiConferenceStruct cts in tag.CtiConferenceCalls) {
-            EfJournalEntry efjournalEntry2 = new EfJournalEntry(
+          foreach (CallTag.CtiConferenceStruct conferenceCall in tag.CtiConferenceCalls) {
+            EfJournalEntry childEntry = new EfJournalEntry(
                 Guid.NewGuid(), EfComTypeEnum.CtiConference);
-            efjournalEntry2.FkUserProxyGuid = a_call.Line.VirtualLine.Parent.Guid;
+            childEntry.FkUserProxyGuid = a_call.Line.VirtualLine.Parent.Guid;
             // Each child's own number is the master line's address, so every leg is filed under
             // the user who hosted the conference.
-            efjournalEntry2.UserComId =
+            childEntry.UserComId =
                 ATTCallNumber.ToUri(a_callSerial.LineAddressNumber, true, true).ToString();
-            ATTCallSerial attcallSerial =
-                cts.Call.SnapShot(ConfigServices.NumberFormat);
+            ATTCallSerial childSerial =
+                conferenceCall.Call.SnapShot(ConfigServices.NumberFormat);
             // A missing snapshot or partner leaves the child without CallSerial and partner
             // values. Only times and state are set for it.
-            if ((attcallSerial != null) && (attcallSerial.PartnerParty != null)) {
-              efjournalEntry2.CallSerial = attcallSerial;
-              efjournalEntry2.SetValuesFromCallSerial(efjournalEntry2.CallSerial);
-              efjournalEntry2.PartnerComId =
-                  ATTCallNumber.ToUri(attcallSerial.PartnerParty.Number, true, true).ToString();
+            if ((childSerial != null) && (childSerial.PartnerParty != null)) {
+              childEntry.CallSerial = childSerial;
+              childEntry.SetValuesFromCallSerial(childEntry.CallSerial);
+              childEntry.PartnerComId =
+                  ATTCallNumber.ToUri(childSerial.PartnerParty.Number, true, true).ToString();
             }
-            efjournalEntry2.TimeStarted = cts.TimeStarted;
-            if (cts.Call.TimeConnected != DateTime.MinValue) {
-              efjournalEntry2.DtConnected = cts.Call.TimeConnected;
+            childEntry.TimeStarted = conferenceCall.TimeStarted;
+            if (conferenceCall.Call.TimeConnected != DateTime.MinValue) {
+              childEntry.DtConnected = conferenceCall.Call.TimeConnected;
             }
             // Whole seconds, as for the parent: 75 s gives 75.
-            if (cts.Call.TimeConnected != DateTime.MinValue) {
-              efjournalEntry2
-                  .ResponceTimeInSeconds = (int)(cts.Call.TimeConnected - cts.Call.TimeStarted)
+            if (conferenceCall.Call.TimeConnected != DateTime.MinValue) {
+              childEntry
+                  .ResponceTimeInSeconds = (int)(conferenceCall.Call.TimeConnected - conferenceCall.Call.TimeStarted)
                                                .Duration()
                                                .TotalSeconds;
             }
-            CallTag tag2 = CallTag.Lookup(cts.Call);
-            efjournalEntry2
-                .SetSecondsConnected(tag2.CtiConferenceTimeSpan,
-                                     attcallSerial != null && 0 != (attcallSerial.StateHistory &
+            CallTag childTag = CallTag.Lookup(conferenceCall.Call);
+            childEntry
+                .SetSecondsConnected(childTag.CtiConferenceTimeSpan,
+                                     childSerial != null && 0 != (childSerial.StateHistory &
                                            (enumCallStates.CS_CONFERENCED |
                                             enumCallStates.CS_TRANSFERRED)));
-            efjournalEntry2.IsNew = false;
-            efjournalEntry2.IsRead = true;
-            efjournalEntry2.ComState = 161;
+            childEntry.IsNew = false;
+            childEntry.IsRead = true;
+            childEntry.ComState = 161;
             // The child list is created lazily, so it stays null when the tag has no conference
             // calls.
             if (efjournalEntry.ChildrenJournalEntries == null) {
               efjournalEntry.ChildrenJournalEntries = new List<EfJournalEntry>();
             }
-            efjournalEntry.ChildrenJournalEntries.Add(efjournalEntry2);
+            efjournalEntry.ChildrenJournalEntries.Add(childEntry);
           }
         }
         // Runs after all children are attached, so the partner origin can be derived from the
@@ -506,7 +506,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
         m_connection = null;
       }
     }
-    ResetConferencMonitoring();
+    ResetConferenceMonitoring();
     m_conversationManager?.SafeDispose();
     m_conversationManager = null;
     m_callCenter?.SafeDispose();
@@ -625,7 +625,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
   bool
   OpenLine(IATTLineInfo a_line) {
     if (a_line.IsConfernceLine()) {
-      return OpenConfernceLine(a_line as ATTConferenceLine);
+      return OpenConferenceLine(a_line as ATTConferenceLine);
     }
     return OpenCTILine(a_line as IATTLine);
   }

@@ -154,22 +154,21 @@ internal class MissedCallMailSenderWorker
         if (ageInSeconds < this.m_sendWaitTimeInSeconds)
         {
             // Entry ist noch zu jung für den Versand...
-            int waitTimeInMilliseconds = this.m_sendWaitTimeInSeconds - (int) ageInSeconds;
+            int waitTimeInSeconds = this.m_sendWaitTimeInSeconds - (int) ageInSeconds;
 
-            // The wait value is whole seconds despite its name, and it is passed to
-            // TimeSpan.FromSeconds. If the clock was set back, the computed age is negative, so
-            // the wait could exceed the configured delay; it is capped at one full delay.
-            if (waitTimeInMilliseconds > this.m_sendWaitTimeInSeconds)
+            // If the clock was set back, the computed age is negative, so the wait could exceed
+            // the configured delay; it is capped at one full delay.
+            if (waitTimeInSeconds > this.m_sendWaitTimeInSeconds)
             {
                 // Uhrzeit wurde zurückgestellt...
-                waitTimeInMilliseconds = this.m_sendWaitTimeInSeconds;
+                waitTimeInSeconds = this.m_sendWaitTimeInSeconds;
             }
 
-            if (waitTimeInMilliseconds > 0)
+            if (waitTimeInSeconds > 0)
             {
                 // StopWorker sets this event, so shutdown cuts the wait short instead of blocking
                 // for the full delay.
-                this.m_waitUntilOldEnough.WaitOne(TimeSpan.FromSeconds(waitTimeInMilliseconds));
+                this.m_waitUntilOldEnough.WaitOne(TimeSpan.FromSeconds(waitTimeInSeconds));
             }
         }
     }
