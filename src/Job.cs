@@ -60,8 +60,8 @@ namespace CALBEREL.Atlas.TelephonyJournal
 			{
 				// The delay is stored as an absolute tick time: a 1500 ms delay at tick 10000
 				// gives 11500. A zero value means run at once.
-				m_ticksExecute = CALBEREL.Atlas.Telephony.ATTCltRoot.TickCount + a_milliseconds;
-				Log.Module.LOG_DEBUGHIGH(ATLogEventType.Initialize, "CALBEREL.Atlas.TelephonyJournal.Job.SetDelay", "delaying job: delay={0} ms,current={1},execute={2}", new object[]{a_milliseconds, CALBEREL.Atlas.Telephony.ATTCltRoot.TickCount, m_ticksExecute});
+				m_ticksExecute = ATTCltRoot.TickCount + a_milliseconds;
+				Log.Module.LOG_DEBUGHIGH(ATLogEventType.Initialize, "CALBEREL.Atlas.TelephonyJournal.Job.SetDelay", "delaying job: delay={0} ms,current={1},execute={2}", new object[]{a_milliseconds, ATTCltRoot.TickCount, m_ticksExecute});
 			}
 			else
 			{

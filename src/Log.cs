@@ -10,11 +10,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 	{
 		//---------------------------------------------------------
 		static ATLoggingEx m_logModule = null;
-		/// <summary>
-		/// A boxed value used only as a lock object; it is created once, so all callers lock the
-		/// same instance.
-		/// </summary>
-		static object m_csModule = 1;
+		static object m_csModule = new object();
 
 		public static IATLoggingEx Module
 		{

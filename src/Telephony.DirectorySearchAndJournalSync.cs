@@ -39,7 +39,6 @@ namespace CALBEREL.Atlas.TelephonyJournal
 			ATGuid queryRedirection = ATGuid.Empty;
 			ATGuid queryLine = ATGuid.Empty;
 
-			VDQueryCallNumber vdQueryMyself = null;
 			VDQueryCallNumber vdQueryPartner = null;
 			VDQueryCallNumber vdQueryRedirecting = null;
 			VDQueryCallNumber vdQueryRedirection = null;

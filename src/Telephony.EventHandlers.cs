@@ -26,22 +26,20 @@ using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 namespace CALBEREL.Atlas.TelephonyJournal
 {
     /****************************************************************************************/
-    public partial class Telephony : IntTelephony, CALBEREL.Atlas.IATAsyncLowPrioEventCallback, CALBEREL.Atlas.CallCenter.ICCInfoCallbackContract
+    public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICCInfoCallbackContract
     {
         #region Event Handlers
 
         /************************************************************************************/
-        private void EvtOnLineClose(CALBEREL.Atlas.Telephony.IATTLine a_line, CALBEREL.Atlas.Telephony.enumTelErrors a_nError, string a_sText, CALBEREL.Atlas.Telephony.enumServiceChangeReason a_nServiceChangeReason)
+        private void EvtOnLineClose(IATTLine a_line, enumTelErrors a_nError, string a_sText, enumServiceChangeReason a_nServiceChangeReason)
         {
-#pragma warning disable 1701, 1702
-
             Log.Module.WriteLine("CALBEREL.Atlas.TelephonyJournal.Telephony.EvtOnLineClose", "line closed, name={0}", a_line.VirtualLine?.Name);
 
             // The line is closed first and reopened only if its virtual line is still set up and
             // still holds it. A line removed in the meantime stays closed.
             CloseLine(a_line, true);
 
-            CALBEREL.Atlas.Telephony.IATTVirtualLine virtualline = a_line.VirtualLine;
+            IATTVirtualLine virtualline = a_line.VirtualLine;
             if (virtualline != null && virtualline.IsInitialized)
             {
                 try
@@ -58,21 +56,19 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     Log.Module.TRACE(() => string.Format("OpenLine {0} for user {1}/{2} failed: {3}", virtualline.Name, Services.GetUserName(virtualline.Parent), virtualline.Parent, e));
                 }
             }
-
-#pragma warning restore 1701, 1702
         }
 
         /************************************************************************************/
-        private void HandleMobilePushNotification(CALBEREL.Atlas.Telephony.IATTCall a_call)
+        private void HandleMobilePushNotification(IATTCall a_call)
         {
             try
             {
                 // Only calls on an FMC line that are connected or on hold qualify; alerting and
                 // idle calls never trigger a push notification.
-                if ((a_call == null) || !a_call.Line.IsFmcLine() || (0 == (a_call.State & (CALBEREL.Atlas.Telephony.enumCallStates.Connected | CALBEREL.Atlas.Telephony.enumCallStates.Onhold))))
+                if ((a_call == null) || !a_call.Line.IsFmcLine() || (0 == (a_call.State & (enumCallStates.Connected | enumCallStates.Onhold))))
                     return;
 
-                var number = a_call.CallNumber(CALBEREL.Atlas.Telephony.enumCallNumbers.Partner);
+                var number = a_call.CallNumber(enumCallNumbers.Partner);
                 if (number.IsEmpty)
                     return;
 
@@ -83,32 +79,32 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 // that fails any later check is not tried again on its next state change.
                 tag.MobilePushNotificationDone = true;
 
-                if (a_call.Line.VirtualLine.FmcDeviceConfig.GetDevice().Item1 != CALBEREL.Atlas.Telephony.Fmc.ATTFmcDeviceTypes.MOBILE)
+                if (a_call.Line.VirtualLine.FmcDeviceConfig.GetDevice().Item1 != ATTFmcDeviceTypes.MOBILE)
                     return;
 
                 var fmc = a_call.Line.GetFeatureFmc();
                 if (fmc == null)
                     return;
 
-                var pnServer = CALBEREL.Atlas.ATObjectFactory.Instance.Resolve<IPNManagerServerContract>(false);
+                var pnServer = ATObjectFactory.Instance.Resolve<IPNManagerServerContract>(false);
                 if (pnServer == null)
                     return;
 
-                CALBEREL.Atlas.PushNotifications.Client.PNCallTypes callType;
-                if (0 != (a_call.Flags & CALBEREL.Atlas.Telephony.enumCallStateFlags.Isdn))
-                    callType = CALBEREL.Atlas.PushNotifications.Client.PNCallTypes.ISDN;
+                PNCallTypes callType;
+                if (0 != (a_call.Flags & enumCallStateFlags.Isdn))
+                    callType = PNCallTypes.ISDN;
                 else
-                    callType = CALBEREL.Atlas.PushNotifications.Client.PNCallTypes.ATA;
+                    callType = PNCallTypes.ATA;
 
                 // The CPaaS bit is ORed onto the ISDN or ATA type rather than replacing it, so the
                 // receiver can get both bits.
-                if (0 != (a_call.Flags & CALBEREL.Atlas.Telephony.enumCallStateFlags.JabberCall))
-                    callType |= CALBEREL.Atlas.PushNotifications.Client.PNCallTypes.CPaaS;
+                if (0 != (a_call.Flags & enumCallStateFlags.JabberCall))
+                    callType |= PNCallTypes.CPaaS;
 
                 Log.Module.TRACE(() => string.Format("Queuing push-notification for user '{0}' and call {1} with partner-number {2} and type {3}", Services.GetUserName(a_call.Line.VirtualLine.Parent), a_call, number, callType));
                 // Sends the partner number together with all device partner numbers of the FMC
                 // feature, as a DeviceInCall message.
-                pnServer.Interface.QueueNotificationCall(a_call.Line.VirtualLine.Parent, number, callType, fmc.DevicePartnerNumbers.ToList(), null, CALBEREL.Atlas.PushNotifications.Client.PNMessageTypes.DeviceInCall);
+                pnServer.Interface.QueueNotificationCall(a_call.Line.VirtualLine.Parent, number, callType, fmc.DevicePartnerNumbers.ToList(), null, PNMessageTypes.DeviceInCall);
             }
             catch (Exception e)
             {
@@ -117,15 +113,15 @@ namespace CALBEREL.Atlas.TelephonyJournal
         }
 
         /************************************************************************************/
-        private void HandleFMCRedirect(CALBEREL.Atlas.Telephony.IATTLine a_line, CALBEREL.Atlas.Telephony.enumFeatures a_nChangedFeatures)
+        private void HandleFMCRedirect(IATTLine a_line, enumFeatures a_nChangedFeatures)
         {
             try
             {
-                if (0 == (a_nChangedFeatures & CALBEREL.Atlas.Telephony.enumFeatures.UserAction))
+                if (0 == (a_nChangedFeatures & enumFeatures.UserAction))
                     return;
 
                 string data;
-                var state = a_line.GetFeatureData(CALBEREL.Atlas.Telephony.enumFeatures.UserAction, out data);
+                var state = a_line.GetFeatureData(enumFeatures.UserAction, out data);
 
                 var tag = ATTCltRoot.GetOptionString(data, "Tag");
                 if (string.IsNullOrEmpty(tag))
@@ -144,7 +140,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     return;
 
                 // Only an accepted feature state counts as a button press.
-                if (state != CALBEREL.Atlas.Telephony.enumFeatureStates.Accepted)
+                if (state != enumFeatureStates.Accepted)
                     return;
 
                 var btn = ATTCltRoot.GetOptionInt(data, "Btn");
@@ -204,14 +200,14 @@ namespace CALBEREL.Atlas.TelephonyJournal
                         // Button 1 on another user's popup redirects the ringing call to that
                         // user's line address. A short notice that closes by itself is then shown
                         // there.
-                        call.TransferRedirect(new CALBEREL.Atlas.Telephony.ATTCallNumber(a_line.Address), null);
+                        call.TransferRedirect(new ATTCallNumber(a_line.Address), null);
 
                         data = null;
                         ATTCltRoot.AddOptionString(ref data, "Header", FormatCallerPopupHeader(ResX.Ids_PopupPickupHeader2, a_line));
                         ATTCltRoot.AddOptionString(ref data, "Text", ResX.Ids_PopupPickupText2);
                         ATTCltRoot.AddOptionString(ref data, "Btn1", ResX.Ids_PopupClose);
                         ATTCltRoot.AddOptionInt(ref data, "AutoClose", 3);
-                        a_line.SetFeatureData(CALBEREL.Atlas.Telephony.enumFeatures.UserAction, CALBEREL.Atlas.Telephony.enumFeatureStates.On, data);
+                        a_line.SetFeatureData(enumFeatures.UserAction, enumFeatureStates.On, data);
                     }
                 }
             }
@@ -274,7 +270,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             }
         }
         /************************************************************************************/
-        private int FindMXPCnoType(CALBEREL.Atlas.Telephony.ATTCallNumber a_cno, CALBEREL.Atlas.VDir.Mapping.VDRecord a_result)
+        private int FindMXPCnoType(ATTCallNumber a_cno, VDRecord a_result)
         {
             try
             {
@@ -297,7 +293,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
         }
 
         /************************************************************************************/
-        private void HandleShowCallerPopup(CALBEREL.Atlas.Telephony.IATTCall a_call, bool a_delayed)
+        private void HandleShowCallerPopup(IATTCall a_call, bool a_delayed)
         {
             try
             {
@@ -305,7 +301,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 
                 // Any state other than alerting closes popups still open for this call. They only
                 // make sense while it rings.
-                if (a_call.State != CALBEREL.Atlas.Telephony.enumCallStates.Alerting)
+                if (a_call.State != enumCallStates.Alerting)
                 {
                     tag.CloseActiveCallerPopups();
                     return;
@@ -321,10 +317,10 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     return;
                 }
 
-                var partner = a_call.CallParty(CALBEREL.Atlas.Telephony.enumCallNumbers.Partner);
+                var partner = a_call.CallParty(enumCallNumbers.Partner);
 
-                List<CALBEREL.Atlas.Telephony.IATTLine> lines = new List<CALBEREL.Atlas.Telephony.IATTLine>();
-                if (0 == FindOwnerMXPLines(a_call.Line.VirtualLine.Parent, lines, true, true, CALBEREL.Atlas.Telephony.enumFeatures.UserAction))
+                List<IATTLine> lines = new List<IATTLine>();
+                if (0 == FindOwnerMXPLines(a_call.Line.VirtualLine.Parent, lines, true, true, enumFeatures.UserAction))
                 {
                     tag.ShowCallerPopupDone = true;
                     return;
@@ -342,14 +338,14 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     return;
                 }
 
-                var text = (string)null;
-                var header = (string)null;
-                var question = (string)null;
+                string text = null;
+                string header = null;
+                string question = null;
                 var ok = true;
 
                 try
                 {
-                    var search = new CALBEREL.Atlas.VDir.VDQueryCallNumber(partner.Number, false, a_call.Line.VirtualLine.Parent, VDConfigSchema.GetAllDefaultVoiceNumberColumns(), s_queryCallNumberReturnFields);
+                    var search = new VDQueryCallNumber(partner.Number, false, a_call.Line.VirtualLine.Parent, VDConfigSchema.GetAllDefaultVoiceNumberColumns(), s_queryCallNumberReturnFields);
 
                     List<VDRecord> result;
                     // An empty partner number skips the address-book query. The text then stays
@@ -441,7 +437,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 
                 foreach (var line in lines)
                 {
-                    var data = (string)null;
+                    string data = null;
                     var guid = ATGuid.NewGuid();
                     TimeSpan delay;
                     var popupMode = GetPopupMode(line, out delay);
@@ -472,7 +468,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                     {
                         // Other users only get a pickup popup if the call can be redirected, since
                         // pickup works by redirecting it.
-                        if (0 != (a_call.TransferModes & CALBEREL.Atlas.Telephony.enumTransferModes.Redirect))
+                        if (0 != (a_call.TransferModes & enumTransferModes.Redirect))
                         {
                             if ((0 != (popupMode & ATTMXPPopupMode.ToOthers)) && ((0 == (popupMode & ATTMXPPopupMode.ToOthersOnlyKnownCaller)) || ok))
                             {
@@ -538,7 +534,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
                         var lt = LineTag.Lookup(line);
                         lt.CallerPopupGuid = guid;
 
-                        line.SetFeatureData(CALBEREL.Atlas.Telephony.enumFeatures.UserAction, CALBEREL.Atlas.Telephony.enumFeatureStates.On, data);
+                        line.SetFeatureData(enumFeatures.UserAction, enumFeatureStates.On, data);
                     }
                 }
             }
@@ -548,12 +544,12 @@ namespace CALBEREL.Atlas.TelephonyJournal
         }
 
         /*************************************************************************************/
-        private string FormatCallerPopupHeader(string a_text, CALBEREL.Atlas.Telephony.IATTLine a_line)
+        private string FormatCallerPopupHeader(string a_text, IATTLine a_line)
         {
             try
             {
                 string data;
-                a_line.GetFeatureData(CALBEREL.Atlas.Telephony.enumFeatures.SrvInfo, out data);
+                a_line.GetFeatureData(enumFeatures.SrvInfo, out data);
                 var flags = ATTCltRoot.GetOptionInt(data, "ServiceFlags");
                 // Bit 1 of the service flags marks a client that renders markup; other clients get
                 // plain text.
@@ -581,7 +577,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
         }
 
         /************************************************************************************/
-        private void HandleWriteJournalEntry(CALBEREL.Atlas.Telephony.IATTCall a_call, CALBEREL.Atlas.Telephony.enumCallStates a_nNewState, CALBEREL.Atlas.Telephony.enumCallStateFlags a_nNewFlags)
+        private void HandleWriteJournalEntry(IATTCall a_call, enumCallStates a_nNewState, enumCallStateFlags a_nNewFlags)
         {
 
             // Journal entries are ignored unless the server has fully started.
@@ -596,14 +592,14 @@ namespace CALBEREL.Atlas.TelephonyJournal
                 }
 
                 // Handle entry on Idle
-                if (a_nNewState == CALBEREL.Atlas.Telephony.enumCallStates.Idle)
+                if (a_nNewState == enumCallStates.Idle)
                 {
                     HandleWriteJournalEntry_Idle(a_call, a_nNewState, a_nNewFlags);
                     return;
                 }
 
                 // Handle redirect only on OnDelivered
-                if (a_nNewState == CALBEREL.Atlas.Telephony.enumCallStates.Alerting)
+                if (a_nNewState == enumCallStates.Alerting)
                 {
                     HandleWriteJournalEntry_Other(a_call, a_nNewState, a_nNewFlags, false);
                     return;
@@ -653,11 +649,11 @@ namespace CALBEREL.Atlas.TelephonyJournal
         }
 
         /************************************************************************************/
-        private void HandleWriteJournalEntry_Other(CALBEREL.Atlas.Telephony.IATTCall a_call, CALBEREL.Atlas.Telephony.enumCallStates a_nNewState, CALBEREL.Atlas.Telephony.enumCallStateFlags a_nNewFlags, bool a_queued)
+        private void HandleWriteJournalEntry_Other(IATTCall a_call, enumCallStates a_nNewState, enumCallStateFlags a_nNewFlags, bool a_queued)
         {
             var tag = CallTag.Lookup(a_call);
 
-            var bIdle = a_call.State == CALBEREL.Atlas.Telephony.enumCallStates.Idle;
+            var bIdle = a_call.State == enumCallStates.Idle;
 
             if (!bIdle)
             {
@@ -719,14 +715,14 @@ namespace CALBEREL.Atlas.TelephonyJournal
             {
                 if (bIdle && tag.UpdateIdleCalls != null)
                 {
-                    foreach (CALBEREL.Atlas.TelephonyJournal.QueryInfo entry in tag.UpdateIdleCalls)
+                    foreach (QueryInfo entry in tag.UpdateIdleCalls)
                     {
                         if (entry.Entry != null)
                         {
                             var record = entry.Entry;
                             // The connected time and the first-on-hold flag come from the call as
                             // it stands at idle.
-                            record.SetSecondsConnected(a_call.TimeSpanConnected, 0 != (a_call.StateHistory & CALBEREL.Atlas.Telephony.enumCallStateFlags.FirstOnhold));
+                            record.SetSecondsConnected(a_call.TimeSpanConnected, 0 != (a_call.StateHistory & enumCallStateFlags.FirstOnhold));
                             record.CallSerial.TimeSpanConnected = a_call.TimeSpanConnected;
                             WriteJournalEntry(entry);
                         }

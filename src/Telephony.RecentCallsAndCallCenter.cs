@@ -464,7 +464,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
 				}
 				// Each agent gets its own clone so per-agent line address, flags and parties never
 				// leak into the shared serial or the other agents' entries.
-				var call = (ATTCallSerial)a_call.Clone();
+				var call = a_call.Clone();
 				ATComStateEnum? comState = null;
 				if ((call.StateHistory & enumCallStates.Connected) != 0x00)
 				{

@@ -42,10 +42,10 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
   readonly ATTCallNumberFilter m_numberFilter;
   ATServerState m_serverState;
   /// <summary>
-  /// Boxed bool, read and written under m_lockShuttingDown. Starts as true, so IsShuttingDown
-  /// reports true until Init runs.
+  /// Read and written under m_lockShuttingDown. Starts as true, so IsShuttingDown reports true
+  /// until Init runs.
   /// </summary>
-  object m_isShuttingDown = true;
+  bool m_isShuttingDown = true;
   readonly object m_lockShuttingDown = new object();
   ATContractWrapper<IConversationManagerContract> m_conversationManager;
   /// <summary>
@@ -87,7 +87,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
     m_filter.EventFilter =
         enumEventFilter.EF_LINE_STATE | enumEventFilter.EF_CALL_STATE | enumEventFilter.EF_CALL;
     m_filter.CallChangeFilter = unchecked((enumCallChange)~0);
-    m_filter.CallNumberFilter = (enumCallNumbers)((int)Constants.ATT_CALL_NUMBER_ALL_VALUE);
+    m_filter.CallNumberFilter = (enumCallNumbers)Constants.ATT_CALL_NUMBER_ALL_VALUE;
     m_filter.CallInfoFilter = unchecked((enumCallInfo)~0);
     m_admin = new ATTAdmin(ATObjectFactory.Instance.ServerObjects);
     // Wraps ExecuteNumberFilter so partner-number history lookups can skip internal numbers.
@@ -153,14 +153,14 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
     EfJournalEntry efjournalEntry = null;
     // FlagsHistory is only checked for debug logging. The decision below uses the current Flags
     // alone.
-    if (0 != ((int)a_call.FlagsHistory & (int)enumCallStateFlags.CSA_CONF_MASTER)) {
+    if (0 != (a_call.FlagsHistory & enumCallStateFlags.CSA_CONF_MASTER)) {
       Log.Module.LOG_DEBUGHIGH(
           Module.CLASSPATH + ".Telephony.CheckAndSetCtiConference",
           "Test: FlagsHistory: Master is set for Line {0}, FlagsMaster set: {1}",
           a_call.Line.Address,
-          0 != ((int)a_call.Flags & (int)enumCallStateFlags.CSA_CONF_MASTER));
+          0 != (a_call.Flags & enumCallStateFlags.CSA_CONF_MASTER));
     }
-    if (0 != ((int)a_call.Flags & (int)enumCallStateFlags.CSA_CONF_MASTER)) {
+    if (0 != (a_call.Flags & enumCallStateFlags.CSA_CONF_MASTER)) {
       Log.Module.LOG_DEBUGHIGH(
           Module.CLASSPATH + ".Telephony.CheckAndSetCtiConference",
           "Cti Conference Entry for Line {0}", a_call.Line.Address);
@@ -266,7 +266,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
     }
     ATTCallNumber partnerNumberFromHistory =
         a_call.GetValidPartnerNumberFromHistoryAsync(m_numberFilter).Result;
-    if (partnerNumberFromHistory == null && 0 == ((int)a_call.Flags & (int)enumCallStateFlags.CSA_CONF_MASTER)) {
+    if (partnerNumberFromHistory == null && 0 == (a_call.Flags & enumCallStateFlags.CSA_CONF_MASTER)) {
       // Building the history string is skipped unless DebugHigh logging is on, to avoid string
       // work per filtered call.
       if (Log.Module.IsLogEnabled(ATLogLevel.DebugHigh)) {
@@ -282,8 +282,8 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
             a_call.Line.Address, allNumbers);
       }
       return null;
-    } else if ((0 != ((int)a_call.Flags & (int)enumCallStateFlags.CSA_INCOMING)) &&
-               (0 == ((int)a_call.Flags & (int)enumCallStateFlags.CSA_CONF_MASTER))) {
+    } else if ((0 != (a_call.Flags & enumCallStateFlags.CSA_INCOMING)) &&
+               (0 == (a_call.Flags & enumCallStateFlags.CSA_CONF_MASTER))) {
       // partnerNumberFromHistory is non-null here, because the branch above returned for null on
       // non-master calls.
       if (ATTInternalNumberType.ATTIN_CALLCENTER ==
@@ -329,7 +329,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
     // When an all-devices hop is the only redirecting or redirection party, it is removed and the
     // forward/redirect flags are cleared, so the entry does not show a forward to an internal
     // group number. Each block swallows its own exceptions so one failure does not skip the other.
-    if (0 != ((int)attcallSerial.Flags & (int)enumCallStateFlags.CSA_FORWARDED)) {
+    if (0 != (attcallSerial.Flags & enumCallStateFlags.CSA_FORWARDED)) {
       try {
         if ((attcallSerial.RemoveCallParty(
                 enumCallNumbers.CSA_REDIRECTING_NUMBER,
@@ -393,7 +393,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
   public bool IsShuttingDown {
     get {
       lock (m_lockShuttingDown) {
-        return (bool)m_isShuttingDown;
+        return m_isShuttingDown;
       }
     }
   }
@@ -420,7 +420,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
                        "E:\\SRC\\CALBEREL UC\\Publish\\XPhone 9\\V9.MR8\\Applications\\XPhone Server\\TelephonyJournalModule\\server\\TelephonyJournalModule\\Telephony.cs", 393),
         config, (IATLog)null);
     this.m_callCenter = ATContractWrapper<ICCInfoContract, ICCInfoCallbackContract>.Create(
-        ATObjectFactory.Instance.ServerObjects, (ICCInfoCallbackContract) this);
+        ATObjectFactory.Instance.ServerObjects, this);
     this.m_telephonyService = new ATTService(ATObjectFactory.Instance.ServerObjects);
     this.m_connection.OnDisconnect +=
         new ATTOnDisconnectEventHandler(EvtOnDisconnect);
@@ -607,7 +607,7 @@ public partial class Telephony : IntTelephony, IATAsyncLowPrioEventCallback, ICC
       a_virtualLine.OnLineAddEx -=
           new EventHandler<ATEventArg<IATTLineInfo>>(EvtOnLineAdd);
       a_virtualLine.OnLineRemoveEx -=
-          new EventHandler<ATEventArg<CALBEREL.Atlas.Telephony.IATTLineInfo>>(
+          new EventHandler<ATEventArg<IATTLineInfo>>(
               EvtOnLineRemove);
       // Handlers are removed before Deinit, so the line's own deinit event does not call back into
       // this class. All exceptions are swallowed so teardown of the other lines can continue.

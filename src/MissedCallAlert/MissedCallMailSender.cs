@@ -57,7 +57,6 @@ namespace CALBEREL.Atlas.TelephonyJournal.MissedCallAlert
             var tmpEvalId = ATGuid.NewGuid().ToString();
 
             var tmpSw = Stopwatch.StartNew();
-            tmpSw.Start();
             try
             {
                 Log.MissedCall.LOG_DEBUG(nameof(MissedCallMailSender) + "." + nameof(NewJRNEntryCall), "*** NewJRNEntryCall() ID: {0} Start! ***", tmpEvalId);

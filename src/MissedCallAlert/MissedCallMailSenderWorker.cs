@@ -80,7 +80,7 @@ internal class MissedCallMailSenderWorker
         }
         this.m_worker = new Thread(this.SendMailAsyncDoWork);
         this.m_worker.IsBackground = true;
-        this.m_worker?.Start();
+        this.m_worker.Start();
     }
 
     /// <summary>
@@ -327,7 +327,7 @@ internal class MissedCallMailSenderWorker
         catch (Exception ex)
         {
             Log.MissedCall.LOG_WARNING("MissedCallMailSender.SendMail"
-                                   , (ATFormatString)ResX.Ids_MissedCall_CouldNotSendMailObj(
+                                   , ResX.Ids_MissedCall_CouldNotSendMailObj(
                                            Services.GetUserName(a_userGuid)
                                          , ex.Message + ex.StackTrace));
         }
