@@ -14,7 +14,6 @@ using CALBEREL.Atlas.CallCenter.Info;
 using CALBEREL.Atlas.User;
 using CALBEREL.Atlas.Log;
 using CALBEREL.Atlas.Conference;
-using static CALBEREL.Atlas.RemotingServerInvokeStub;
 using IntTelephony = CALBEREL.Atlas.Telephony.Telephony;
 
 namespace CALBEREL.Atlas.TelephonyJournal

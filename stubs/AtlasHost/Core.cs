@@ -185,10 +185,6 @@ namespace CALBEREL.Atlas
             }
         }
     }
-
-    public static class RemotingServerInvokeStub
-    {
-    }
 }
 
 namespace CALBEREL.Atlas.Config
