@@ -146,15 +146,7 @@ namespace CALBEREL.Atlas.TelephonyJournal
             switch (a_objectname)
             {
                 case "TelephonyServices":
-                    Telephony telephony = GetTelephony;
-                    if (telephony != null)
-                    {
-                        return telephony;
-                    }
-                    else
-                    {
-                        break;
-                    }
+                    return GetTelephony;
                 case "MissedCallAlertConfigManager":
                     return MissedCallConfigManager.Instance;
 
